@@ -18,28 +18,6 @@ namespace FenbeTec
     //     with Gizmo's own SetActive*Scale calls. Held X/Z rotation keys hand back to Gizmo.
     //   * Gizmo off hands back to vanilla snapping; the held rotation is converted to the
     //     nearest vanilla rotation step.
-    [HarmonyPatch]
-    internal static class GizmoPlayerPatch_GetRotationAxis_Lock
-    {
-        /// <summary>
-        /// The prefix is only applied when the cycle can own Gizmo. With Arrow Turn cycling Gizmo,
-        /// Gizmo's axis choice is left untouched.
-        /// </summary>
-        private static bool Prepare() { return GizmoCycle.GizmoPresent && !GizmoCycle.ArrowTurnPresent && TargetMethod() != null; }
-        private static MethodBase TargetMethod()
-        {
-            // Uses the already resolved method when Setup ran first, and falls back to a lookup by
-            // name.
-            if (GizmoCycle.M_getRotationAxis != null) return GizmoCycle.M_getRotationAxis;
-            Type t = AccessTools.TypeByName("ComfyGizmo.PlayerPatch");
-            return t == null ? null : AccessTools.Method(t, "GetRotationAxis", Type.EmptyTypes);
-        }
-        /// <summary>
-        /// Returning false from the prefix skips Gizmo's own GetRotationAxis.
-        /// </summary>
-        private static bool Prefix(ref Vector3 __result) { return GizmoCycle.AxisPrefix(ref __result); }
-    }
-
     internal class GizmoCycle : MonoBehaviour
     {
         internal const string GizmoGuid = "bruce.valheim.comfymods.gizmo";
@@ -578,105 +556,6 @@ namespace FenbeTec
                     MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, text, 0, null, false, true);
             }
             catch (Exception) { }
-        }
-    }
-
-    // Reads Arrow Turn's config from its loaded plugin config or, failing that, from its
-    // BepInEx .cfg file, without any reference to that mod.
-    internal static class ArrowTurnCfg
-    {
-        // Test override: "Section.Key" -> raw value ("None"/"false"/...); null = read for real.
-        internal static Dictionary<string, string> TestValues;
-
-        internal static bool Present
-        {
-            get { return TestValues != null || BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("zalnenex.arrowturn"); }
-        }
-
-        // Raw string value of "[Section] Key"; null when not found.
-        internal static string Read(string section, string key)
-        {
-            string v;
-            // With test values set, only those are read; neither the loaded config nor the file is
-            // consulted.
-            if (TestValues != null) return TestValues.TryGetValue(section + "." + key, out v) ? v : null;
-            try
-            {
-                BepInEx.PluginInfo p;
-                if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("zalnenex.arrowturn", out p) && p != null && p.Instance != null)
-                {
-                    BepInEx.Configuration.ConfigDefinition d = new BepInEx.Configuration.ConfigDefinition(section, key);
-                    // A key missing from the loaded config falls through to the file reader, like
-                    // a failed read.
-                    if (p.Instance.Config.ContainsKey(d))
-                    {
-                        object boxed = p.Instance.Config[d].BoxedValue;
-                        if (boxed != null) return boxed.ToString();
-                    }
-                }
-            }
-            catch (Exception e) { Quiet.Once("ArrowTurnCfg: plugin config", e); }
-            // File fallback: classic BepInEx .cfg grammar, [Section] / Key = Value.
-            try
-            {
-                string path = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "zalnenex.arrowturn.cfg");
-                if (!System.IO.File.Exists(path)) return null;
-                string current = null;
-                foreach (string raw in System.IO.File.ReadAllLines(path))
-                {
-                    string line = raw.Trim();
-                    // A section header sets the section for the following lines. Keys are only
-                    // compared within the requested section, and the first match wins.
-                    if (line.StartsWith("[") && line.EndsWith("]")) { current = line.Substring(1, line.Length - 2).Trim(); continue; }
-                    if (line.Length == 0 || line.StartsWith("#") || current != section) continue;
-                    int eq = line.IndexOf('=');
-                    // eq > 0 skips lines that start with '='. The value is everything after the
-                    // first '='.
-                    if (eq > 0 && line.Substring(0, eq).Trim() == key) return line.Substring(eq + 1).Trim();
-                }
-            }
-            catch (Exception e) { Quiet.Once("ArrowTurnCfg: cfg file", e); }
-            return null;
-        }
-
-        // The cycle belongs to Arrow Turn unless its ToggleKey is None.
-        internal static bool HasGizmo()
-        {
-            if (!Present) return false;
-            string v = Read("Gizmo", "ToggleKey");
-            // A missing or unreadable ToggleKey counts as set, so by default the cycle is left to
-            // Arrow Turn.
-            return v == null || !string.Equals(v.Trim(), "None", StringComparison.OrdinalIgnoreCase);
-        }
-
-        // Sleep (mode 1) / death (2) / teleport (other) screen enabled. An unreadable value
-        // counts as enabled.
-        internal static bool HasScreen(int mode)
-        {
-            if (!Present) return false;
-            string key = mode == 1 ? "VanillaSleepScreen" : (mode == 2 ? "VanillaDeathScreen" : "VanillaTeleportScreen");
-            string v = Read("Intermission", key);
-            // Only a value of "false", in any case, counts as off.
-            return v == null || !string.Equals(v.Trim(), "false", StringComparison.OrdinalIgnoreCase);
-        }
-
-        internal static bool HasAllScreens()
-        {
-            return HasScreen(1) && HasScreen(2) && HasScreen(3);
-        }
-
-        internal static string Describe()
-        {
-            if (!Present) return "ZalneNex Arrow Turn not loaded - nothing stands aside";
-            List<string> covered = new List<string>();
-            List<string> doing = new List<string>();
-            (HasGizmo() ? covered : doing).Add("Gizmo cycle");
-            (HasScreen(1) ? covered : doing).Add("sleep screen");
-            (HasScreen(2) ? covered : doing).Add("death screen");
-            (HasScreen(3) ? covered : doing).Add("teleport screen");
-            return "ZalneNex Arrow Turn is loaded - standing aside for: " + (covered.Count > 0 ? string.Join(", ", covered.ToArray()) : "nothing") +
-                   "; Client Tweaks does: " + (doing.Count > 0 ? string.Join(", ", doing.ToArray()) : "nothing") +
-                   " (from Arrow Turn's own config; unreadable = Arrow Turn's)";
         }
     }
 }
