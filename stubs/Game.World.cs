@@ -170,24 +170,28 @@ public static class World
 
     static Sprite Art(string name) { Sprite s = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)); s.name = name; return s; }
 
-    /// <summary>The boot screen: runs until it has loaded and gone.</summary>
-    public static void Boot()
+    /// <summary>The boot screen: runs until it has loaded and gone. Returns its loading picture as it was last shown.</summary>
+    public static Image Boot()
     {
         var go = new GameObject("_GameMain", typeof(RectTransform));
-        Child("LoadingImage", go.transform).AddComponent<Image>().sprite = Art("loading_boot");
+        Image picture = Child("LoadingImage", go.transform).AddComponent<Image>();
+        picture.sprite = Art("loading_boot");
         go.AddComponent<SceneLoader>();
         StandIn.Frames.RunUntil(() => go == null, SceneLoader.LoadSeconds + 1f);
+        return picture;
     }
 
-    /// <summary>The main menu, for a second.</summary>
-    public static void MainMenu()
+    /// <summary>The main menu, for a second. Returns the picture it shows while a world loads.</summary>
+    public static Image MainMenu()
     {
         var go = new GameObject("_Menu", typeof(RectTransform));
         go.SetActive(false);
-        Child("LoadingImage", Child("Loading", go.transform).transform).AddComponent<Image>().sprite = Art("loading_menu");
+        Image picture = Child("LoadingImage", Child("Loading", go.transform).transform).AddComponent<Image>();
+        picture.sprite = Art("loading_menu");
         go.AddComponent<FejdStartup>();
         go.SetActive(true);
         StandIn.Frames.Run(1f);
+        return picture;
     }
 
     /// <summary>A prefab: inactive, so it takes no part in the frame loop until it is instantiated.</summary>
