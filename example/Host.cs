@@ -19,6 +19,8 @@ namespace FenbeTec.Example
         public static readonly Type[] Plugins =
         {
             typeof(ZalneNexTweaks.ZalneNexTweaksPlugin),
+            typeof(Jotunn.Main),
+            typeof(TerrainTools.TerrainTools),
             typeof(ClientTweaksPlugin),
         };
 
@@ -50,11 +52,21 @@ namespace FenbeTec.Example
             return info.Instance;
         }
 
-        /// <summary>The whole start: load the plugins, the boot screen, the main menu, then a world with the local player in it.</summary>
-        public static Player Start(string bepinexRoot)
+        /// <summary>The plugin classes of an assembly, or the stand-in plugin with that GUID.</summary>
+        public static Type[] Extra(string dllOrGuid)
+        {
+            Type[] types;
+            try { types = (dllOrGuid.EndsWith(".dll") ? System.Reflection.Assembly.LoadFrom(dllOrGuid) : typeof(World).Assembly).GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            return types.Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && Attribute.GetCustomAttribute(t, typeof(BepInPlugin)) is BepInPlugin m
+                && (dllOrGuid.EndsWith(".dll") || m.GUID == dllOrGuid)).ToArray();
+        }
+
+        /// <summary>The whole start: load the plugins (extra ones first), the boot screen, the main menu, then a world with the local player in it.</summary>
+        public static Player Start(string bepinexRoot, params Type[] extra)
         {
             SetRoot(bepinexRoot);
-            foreach (Type t in Plugins) Load(t);
+            foreach (Type t in extra.Concat(Plugins)) Load(t);
             World.Boot();
             World.MainMenu();
             World.StartWorld();
@@ -64,12 +76,12 @@ namespace FenbeTec.Example
 
     public static class Program
     {
-        /// <summary>dotnet run --project example -- [BepInEx root folder] [simulated seconds]</summary>
+        /// <summary>dotnet run --project example -- [BepInEx root folder] [simulated seconds] [plugin .dll or stand-in GUID to load first ...]</summary>
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : "BepInEx";
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 30f;
-            Player p = Host.Start(root);
+            Player p = Host.Start(root, args.Skip(2).SelectMany(Host.Extra).ToArray());
             System.Console.WriteLine("[Example] local player in the world: " + (p != null) + "; running " + seconds + " s of game time");
             StandIn.Frames.Run(seconds);
             System.Console.WriteLine("[Example] done after " + StandIn.Frames.Now.ToString("0.0") + " s of game time");

@@ -65,7 +65,7 @@ namespace FenbeTec
                 // Building health stands aside when the old display mod is installed.
                 // OldModPresent records that, and the BuildingHealthHud patch is then never
                 // applied.
-                if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("cjayride.BuildingHealthDisplay"))
+                if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(BuildingHealthHud.OldModGuid))
                 {
                     BuildingHealthHud.OldModPresent = true;
                     Log.LogInfo("Building health: the old Building Health Display mod is installed - standing aside. Remove that mod to use this one.");

@@ -17,7 +17,23 @@ namespace ZalneNexTweaks
     [BepInPlugin("zalnenex.tweaks", "ZalneNex Tweaks", "2.1.8")]
     public class ZalneNexTweaksPlugin : BaseUnityPlugin
     {
-        void Awake() => Logger.LogInfo("ZalneNex Tweaks 2.1.8 loaded.");
+        void Awake()
+        {
+            World.WorldStarted += AddItems;
+            Logger.LogInfo("ZalneNex Tweaks 2.1.8 loaded.");
+        }
+
+        void OnDestroy() => World.WorldStarted -= AddItems;
+
+        /// <summary>Its own item, the map, registered through Jotunn.</summary>
+        void AddItems()
+        {
+            UnityEngine.GameObject map = World.Prefab("ZalneNexMap", typeof(ItemDrop));
+            map.GetComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_zalnenexmap", m_description = "A map of the server's world.", m_itemType = ItemDrop.ItemData.ItemType.Misc };
+            ObjectDB.instance.m_items.Add(map);
+            ZNetScene.instance.m_prefabs.Add(map);
+            Jotunn.Utils.ModQuery.Add(this, map);
+        }
     }
 }
 

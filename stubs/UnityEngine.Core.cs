@@ -14,7 +14,13 @@ namespace UnityEngine
         static int s_nextId;
         int m_id = ++s_nextId;
         internal bool m_destroyed;
-        public string name { get; set; }
+        string m_name;
+        /// <summary>A component's name is its GameObject's.</summary>
+        public string name
+        {
+            get => this is Component c && c.m_gameObject != null ? c.m_gameObject.name : m_name;
+            set { if (this is Component c && c.m_gameObject != null) c.m_gameObject.name = value; else m_name = value; }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_id;
 
@@ -129,7 +135,7 @@ namespace UnityEngine
             }
         }
 
-        void Attach(Component c) { c.m_gameObject = this; c.name = name; m_components.Add(c); }
+        void Attach(Component c) { c.m_gameObject = this; m_components.Add(c); }
 
         public Component AddComponent(Type componentType)
         {
@@ -180,6 +186,7 @@ namespace UnityEngine
                 var cc = (Component)c.CloneShell();
                 cc.m_gameObject = copy;
                 if (cc is MonoBehaviour mb) { mb.m_awake = false; mb.m_started = false; }
+                cc.Cloned();
                 copy.m_components.Add(cc);
                 map[c] = cc;
             }
@@ -200,6 +207,8 @@ namespace UnityEngine
     {
         internal GameObject m_gameObject;
         public GameObject gameObject => m_gameObject;
+        /// <summary>A component made by Instantiate (no constructor ran) registers where its kind must.</summary>
+        internal virtual void Cloned() { }
         public Transform transform => m_gameObject.transform;
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();

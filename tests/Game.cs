@@ -66,17 +66,32 @@ namespace FenbeTec.Tests
             Me.GetInventory().RemoveItem(item);
         }
 
+        /// <summary>Stands at the given point, looking along the given direction (the camera follows).</summary>
+        public static void Stand(Vector3 at, Vector3 look)
+        {
+            Me.transform.position = at;
+            Me.SetLookDir(look);
+            Frames(0.1f);
+        }
+
+        public static Piece PieceOf(ItemDrop.ItemData tool, string name) => tool.m_shared.m_buildPieces.m_pieces.Find(p => p.name == name).GetComponent<Piece>();
+
+        /// <summary>The text of the build menu's piece description.</summary>
+        public static string PieceDescription => (string)Field<object>(Hud.instance, "m_pieceDescription").GetType().GetProperty("text").GetValue(Field<object>(Hud.instance, "m_pieceDescription"));
+
+        public static T Field<T>(object on, string name) => (T)HarmonyLib.AccessTools.Field(on.GetType(), name).GetValue(on);
+
         /// <summary>The last message shown top left.</summary>
         public static string LastMessage => MessageHud.instance.m_messages.Count > 0 ? MessageHud.instance.m_messages[MessageHud.instance.m_messages.Count - 1] : null;
 
         /// <summary>Runs the example program in its own process with the given config files; returns what it printed.</summary>
-        public static string RunExample(float seconds, params (string file, string text)[] config)
+        public static string RunExample(float seconds, (string file, string text)[] config, params string[] extra)
         {
             string root = Path.Combine(Path.GetTempPath(), "clienttweaks-example-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "config"));
             foreach (var (file, text) in config) File.WriteAllText(Path.Combine(root, "config", file), text);
             string dll = Path.Combine(AppContext.BaseDirectory, "ClientTweaks.Example.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\" " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)) { RedirectStandardOutput = true, UseShellExecute = false };
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\" " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + string.Join(" ", extra)) { RedirectStandardOutput = true, UseShellExecute = false };
             using (Process p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd();

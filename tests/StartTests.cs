@@ -32,7 +32,7 @@ namespace FenbeTec.Tests
         [Fact]
         public void KillFileSwitchesThePluginOff()
         {
-            string log = Play.RunExample(1f, ("ZalneNexTweaks.disable.txt", "zalnenex.clienttweaks\n"));
+            string log = Play.RunExample(1f, new[] { ("ZalneNexTweaks.disable.txt", "zalnenex.clienttweaks\n") });
             Assert.Contains("zalnenex.clienttweaks is switched off", log);
             Assert.DoesNotContain("patches applied", log);
             Assert.DoesNotContain("Client Tweaks 1.1.8 loaded", log);
@@ -41,7 +41,7 @@ namespace FenbeTec.Tests
         [Fact]
         public void KillFileLeavesTheGridOut()
         {
-            string log = Play.RunExample(1f, ("ZalneNexTweaks.disable.txt", "zalnenex.buildgrid\n"));
+            string log = Play.RunExample(1f, new[] { ("ZalneNexTweaks.disable.txt", "zalnenex.buildgrid\n") });
             Assert.Contains("BuildGrid killed", log);
             Assert.DoesNotContain("Player_UpdatePlacementGhost_Grid", log);
             Assert.DoesNotContain("(grid key", log);
