@@ -21,6 +21,7 @@ namespace FenbeTec.Example
             typeof(ZalneNexTweaks.ZalneNexTweaksPlugin),
             typeof(Jotunn.Main),
             typeof(TerrainTools.TerrainTools),
+            typeof(Valheim_Build_Camera.ValheimBuildCamera),
             typeof(ClientTweaksPlugin),
         };
 

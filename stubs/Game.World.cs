@@ -240,7 +240,7 @@ public static class World
 
     static readonly string[] s_words =
     {
-        "piece_repair", "Repair", "piece_woodwall", "Wood wall", "piece_workbench", "Workbench", "piece_forge", "Forge",
+        "piece_repair", "Repair", "piece_woodwall", "Wood wall", "piece_wood_floor", "Wood floor", "piece_workbench", "Workbench", "piece_forge", "Forge",
         "piece_woodwall_description", "A wall of wood.", "piece_workbench_description", "Crafting and repairing.",
         "item_hammer", "Hammer", "item_hoe", "Hoe", "item_cultivator", "Cultivator", "item_wood", "Wood",
         "item_axe_flint", "Flint axe", "item_sword_iron", "Iron sword", "item_chest_leather", "Leather tunic",
@@ -272,6 +272,7 @@ public static class World
         wall.m_health = 400f;
         wall.m_damages.m_fire = HitData.DamageModifier.Weak;
         wall.m_damages.m_chop = HitData.DamageModifier.VeryWeak;
+        AddPiece(hammer, "wood_floor", "wood_floor", Piece.PieceCategory.BuildingWorkbench, typeof(ZNetView), typeof(WearNTear), typeof(Collider)).GetComponent<WearNTear>().m_health = 300f;
         var hoe = Prefab("_HoePieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
         AddPiece(hoe, "mud_road_v2", "mud_road", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_level = true;
         AddPiece(hoe, "raise_v2", "raise", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_raise = true;

@@ -456,6 +456,7 @@ namespace StandIn
             foreach (MonoBehaviour b in live) if (Alive(b) && b.enabled) Send(b, "LateUpdate");
             Camera.All.RemoveAll(c => c == null);
             foreach (Camera cam in Camera.All.ToArray()) if (Alive(cam) && cam.enabled) Camera.PostRender(cam);
+            GUI.Drawn.Clear();
             Event.current = new Event(EventType.Repaint);
             foreach (MonoBehaviour b in live) if (Alive(b) && b.enabled) Send(b, "OnGUI");
             Event.current = null;
