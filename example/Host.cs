@@ -20,6 +20,7 @@ namespace FenbeTec.Example
         {
             typeof(ZalneNexTweaks.ZalneNexTweaksPlugin),
             typeof(Jotunn.Main),
+            typeof(ComfyGizmo.ComfyGizmo),
             typeof(TerrainTools.TerrainTools),
             typeof(Valheim_Build_Camera.ValheimBuildCamera),
             typeof(ClientTweaksPlugin),
