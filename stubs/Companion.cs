@@ -129,11 +129,12 @@ namespace ZalneNexPad
 
 namespace ZalneNexTerrain
 {
-    /// <summary>The square terrain tools and their size in metres (the name ends in _sq or _square).</summary>
+    /// <summary>The sized square tools the companion built and their size in metres (none is configured here).</summary>
     public static class SquareSizes
     {
-        public static bool IsAtm(string prefabName) => prefabName != null && (prefabName.EndsWith("_sq", StringComparison.Ordinal) || prefabName.EndsWith("_square", StringComparison.Ordinal));
-        public static float Half(string prefabName) => IsAtm(prefabName) ? 1f : 0f;
+        static readonly Dictionary<string, int> s_sizes = new Dictionary<string, int>();
+        public static bool IsAtm(string prefabName) => prefabName != null && s_sizes.ContainsKey(prefabName);
+        public static float Half(string prefabName) => IsAtm(prefabName) ? s_sizes[prefabName] * 0.5f : 0f;
         /// <summary>The centre of a square of that size: whole metres for even sizes, half metres for odd ones.</summary>
         public static float Snap(float v, int size) => size % 2 == 0 ? (float)Math.Round(v, MidpointRounding.AwayFromZero) : (float)Math.Floor(v) + 0.5f;
     }

@@ -195,14 +195,16 @@ public class Character : MonoBehaviour
     protected float m_health = 100f;
     protected bool m_dead, m_godMode, m_ghostMode, m_teleporting;
     protected float m_lookPitch;
-    Vector3 m_lookDir = Vector3.forward;
+    float m_lookYaw;
 
-    public Vector3 GetLookDir() => m_lookDir;
+    /// <summary>Where the character looks: its yaw, pitched down by m_lookPitch degrees.</summary>
+    public Vector3 GetLookDir() => Quaternion.Euler(m_lookPitch, m_lookYaw, 0f) * Vector3.forward;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.8f;
     public void SetLookDir(Vector3 dir)
     {
-        m_lookDir = dir.normalized;
-        m_lookPitch = -Mathf.Rad2Deg * (float)Math.Asin(m_lookDir.y);
+        Vector3 d = dir.normalized;
+        m_lookPitch = -Mathf.Rad2Deg * (float)Math.Asin(d.y);
+        m_lookYaw = Mathf.Rad2Deg * Mathf.Atan2(d.x, d.z);
     }
 
     public SEMan GetSEMan() => m_seman;

@@ -216,6 +216,24 @@ public static class World
         return p;
     }
 
+    /// <summary>A terrain tool: its TerrainOp, and on its ghost the round marker rings and a small marker cube.</summary>
+    static TerrainOp AddTerrainTool(PieceTable table, string name, string token)
+    {
+        GameObject go = AddPiece(table, name, token, Piece.PieceCategory.Misc, typeof(TerrainOp)).gameObject;
+        var ghostOnly = new GameObject("_GhostOnly");
+        ghostOnly.transform.SetParent(go.transform, false);
+        var marker = new Material(Shader.Find("Particles/Standard")) { name = "mud_marker" };
+        var ring = new GameObject("Ring", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+        ring.transform.SetParent(ghostOnly.transform, false);
+        ring.GetComponent<ParticleSystemRenderer>().sharedMaterial = marker;
+        var cube = new GameObject("Cube", typeof(MeshFilter), typeof(MeshRenderer));
+        cube.transform.SetParent(ghostOnly.transform, false);
+        cube.transform.localScale = Vector3.one * 0.15f;
+        cube.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "Cube" };
+        cube.GetComponent<MeshRenderer>().sharedMaterial = marker;
+        return go.GetComponent<TerrainOp>();
+    }
+
     static ItemDrop AddItem(string name, string token, ItemDrop.ItemData.ItemType type, bool durability)
     {
         GameObject go = Prefab(name, typeof(ItemDrop));
@@ -274,11 +292,13 @@ public static class World
         wall.m_damages.m_chop = HitData.DamageModifier.VeryWeak;
         AddPiece(hammer, "wood_floor", "wood_floor", Piece.PieceCategory.BuildingWorkbench, typeof(ZNetView), typeof(WearNTear), typeof(Collider)).GetComponent<WearNTear>().m_health = 300f;
         var hoe = Prefab("_HoePieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
-        AddPiece(hoe, "mud_road_v2", "mud_road", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_level = true;
-        AddPiece(hoe, "raise_v2", "raise", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_raise = true;
-        AddPiece(hoe, "paved_road_v2", "paved_road", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_paintCleared = true;
+        AddTerrainTool(hoe, "mud_road_v2", "mud_road").m_settings.m_level = true;
+        TerrainOp raise = AddTerrainTool(hoe, "raise_v2", "raise");
+        raise.m_settings.m_raise = true;
+        raise.m_settings.m_raiseRadius = 1.5f;
+        AddTerrainTool(hoe, "paved_road_v2", "paved_road").m_settings.m_paintCleared = true;
         var cultivator = Prefab("_CultivatorPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
-        AddPiece(cultivator, "cultivate_v2", "cultivate", Piece.PieceCategory.Misc, typeof(TerrainOp)).GetComponent<TerrainOp>().m_settings.m_smooth = true;
+        AddTerrainTool(cultivator, "cultivate_v2", "cultivate").m_settings.m_smooth = true;
 
         AddRecipe(Tool("Hammer", "hammer", hammer), workbench, 1);
         AddRecipe(Tool("Hoe", "hoe", hoe), workbench, 1);
