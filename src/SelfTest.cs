@@ -337,6 +337,8 @@ namespace FenbeTec
                     LoadingArtTest(),
                     ArrowTurnPart(),
                     GizmoTest(p),
+                    SquareMarker.Run(Log, Check, Skip),
+                    BrushMemory.Run(Log, Check, Skip),
                     DeathRecapTest()
                 } : new[] { DeathRecapTest() };
                 if (onlyDeath) Log("trigger file says \"deathrecap\": only the death recap part runs");
@@ -416,7 +418,7 @@ namespace FenbeTec
                 yield return Rt(0.3f);
                 // The patch shows the health of this piece as if it were hovered.
                 BuildingHealthHud.TestPiece = piece;
-                var shape = new Regex("^Health \\d+/\\d+ \\(\\d+%\\)$");
+                var shape = new Regex("^\\d+/\\d+ \\(\\d+%\\)$");
                 string[] names = { "on", "BuildingHealth off", "master off", "server [qol] building_health = false", "on again" };
                 for (int i = 0; i < names.Length; i++)
                 {

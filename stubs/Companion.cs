@@ -5,12 +5,14 @@
 // sharpness file).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using UnityEngine;
 
 namespace ZalneNexTweaks
 {
@@ -20,6 +22,7 @@ namespace ZalneNexTweaks
         void Awake()
         {
             World.WorldStarted += AddItems;
+            new Harmony("zalnenex.tweaks").CreateClassProcessor(typeof(ZalneNexTerrain.Player_Update_HoeSharpness)).Patch();
             Logger.LogInfo("ZalneNex Tweaks 2.1.8 loaded.");
         }
 
@@ -145,10 +148,52 @@ namespace ZalneNexTerrain
         public static bool Rebuilding;
     }
 
-    /// <summary>The hoe's sharpness per tool, kept in a file unless the server's [terrain] sharpness_session_only is "true".</summary>
+    /// <summary>
+    /// The smoothing tools' sharpness (smooth power), remembered per tool: read back when the tool is
+    /// picked and written when it changes, in a file, or only for the session while the server's
+    /// [terrain] sharpness_session_only is "true".
+    /// </summary>
+    [HarmonyPatch(typeof(Player), "Update")]
     public static class Player_Update_HoeSharpness
     {
         public static string FilePath => Path.Combine(Paths.ConfigPath, "ZalneNexTweaks.sharpness.txt");
         public static int FileReads, FileWrites;
+        static readonly Dictionary<string, float> s_session = new Dictionary<string, float>();
+        static string s_key;
+        static float s_power;
+
+        static bool SessionOnly => ZalneNexBalance.Balance.Current.Extra.TryGetValue("terrain", out var t) && t.TryGetValue("sharpness_session_only", out string v) && v == "true";
+
+        static Dictionary<string, float> ReadFile()
+        {
+            FileReads++;
+            var saved = new Dictionary<string, float>();
+            if (File.Exists(FilePath))
+                foreach (string line in File.ReadAllLines(FilePath))
+                    if (line.Split('=') is string[] kv && kv.Length == 2 && float.TryParse(kv[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) saved[kv[0]] = f;
+            return saved;
+        }
+
+        static void Postfix(Player __instance)
+        {
+            Piece piece = __instance == Player.m_localPlayer ? __instance.GetSelectedPiece() : null;
+            TerrainOp op = piece != null ? piece.GetComponent<TerrainOp>() : null;
+            if (op == null || !op.m_settings.m_smooth) { s_key = null; return; }
+            string key = Utils.GetPrefabName(piece.gameObject);
+            if (key != s_key)
+            {
+                s_key = key;
+                if ((SessionOnly ? s_session : ReadFile()).TryGetValue(key, out float had)) op.m_settings.m_smoothPower = had;
+                s_power = op.m_settings.m_smoothPower;
+                return;
+            }
+            if (op.m_settings.m_smoothPower == s_power) return;
+            s_power = s_session[key] = op.m_settings.m_smoothPower;
+            if (SessionOnly) return;
+            Dictionary<string, float> all = ReadFile();
+            all[key] = s_power;
+            File.WriteAllLines(FilePath, all.Select(kv => kv.Key + "=" + kv.Value.ToString(CultureInfo.InvariantCulture)));
+            FileWrites++;
+        }
     }
 }

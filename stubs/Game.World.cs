@@ -274,9 +274,14 @@ public static class World
         foreach (Type t in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(EnvMan), typeof(ZoneSystem), typeof(MessageHud), typeof(Chat), typeof(InventoryGui), typeof(TextViewer) })
             main.AddComponent(t);
 
-        var ground = new GameObject("Heightmap");
-        ground.AddComponent<Heightmap>();
-        ground.AddComponent<HeightmapCollider>();
+        for (int x = -1; x <= 1; x++)
+            for (int z = -1; z <= 1; z++)
+            {
+                var ground = new GameObject("Heightmap");
+                ground.transform.position = new Vector3(x * 64f, 0f, z * 64f);
+                ground.AddComponent<Heightmap>();
+                ground.AddComponent<HeightmapCollider>();
+            }
 
         var hammer = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
         AddPiece(hammer, "piece_repair", "repair", Piece.PieceCategory.Misc).m_repairPiece = true;
@@ -292,7 +297,9 @@ public static class World
         wall.m_damages.m_chop = HitData.DamageModifier.VeryWeak;
         AddPiece(hammer, "wood_floor", "wood_floor", Piece.PieceCategory.BuildingWorkbench, typeof(ZNetView), typeof(WearNTear), typeof(Collider)).GetComponent<WearNTear>().m_health = 300f;
         var hoe = Prefab("_HoePieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
-        AddTerrainTool(hoe, "mud_road_v2", "mud_road").m_settings.m_level = true;
+        TerrainOp level = AddTerrainTool(hoe, "mud_road_v2", "mud_road");
+        level.m_settings.m_level = true;
+        level.m_settings.m_smooth = true;
         TerrainOp raise = AddTerrainTool(hoe, "raise_v2", "raise");
         raise.m_settings.m_raise = true;
         raise.m_settings.m_raiseRadius = 1.5f;

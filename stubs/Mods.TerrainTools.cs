@@ -1,7 +1,7 @@
 // Stand-in for the terrain tools mod AdvancedTerrainModifiers (Searica.Valheim.TerrainTools): its
 // plugin class; the square tools it adds to the hoe's and the cultivator's piece tables (listed in
 // ToolConfigs), whose ghosts get an OverlayVisualizer that draws a box with IconCache.Box once it
-// starts; and RadiusModifier: Shift + scroll changes a round tool's radius (the ghost scales with it)
+// starts and which sit on whole metres; and RadiusModifier: Shift + scroll changes a round tool's radius (the ghost scales with it)
 // until the build menu opens or the tool is put away. Ctrl + scroll sets the sharpness
 // (SharpnessModifier).
 using System;
@@ -68,6 +68,16 @@ namespace TerrainTools
                 if (ghost != null && ToolConfigs.ToolConfigsMap.ContainsKey(ghost.name)) ghost.AddComponent<OverlayVisualizer>();
             }
 
+            /// <summary>The square tools sit on whole metres.</summary>
+            [HarmonyPostfix, HarmonyPatch("UpdatePlacementGhost")]
+            static void UpdatePlacementGhost(Player __instance)
+            {
+                GameObject ghost = s_ghost(__instance);
+                if (ghost == null || !ToolConfigs.ToolConfigsMap.ContainsKey(ghost.name)) return;
+                Vector3 at = ghost.transform.position;
+                ghost.transform.position = new Vector3(Mathf.Round(at.x), at.y, Mathf.Round(at.z));
+            }
+
             [HarmonyPostfix, HarmonyPatch("Update")]
             static void Update(Player __instance)
             {
@@ -79,7 +89,7 @@ namespace TerrainTools
                 Piece piece = __instance.GetSelectedPiece();
                 TerrainOp sel = piece != null ? piece.GetComponent<TerrainOp>() : null;
                 if (scroll != 0f && ZInput.GetKey(KeyCode.LeftControl) && sel != null && sel.m_settings.m_smooth)
-                    SharpnessModifier.SetPower(__instance, sel.m_settings.m_smoothPower + Math.Sign(scroll));
+                    SharpnessModifier.SetPower(__instance, Math.Sign(scroll));
                 GameObject ghost = s_ghost(__instance);
                 if (ghost != null && RadiusModifier.RadiusToolIsInUse) ghost.transform.localScale = RadiusModifier.lastGhostScale;
             }
@@ -133,11 +143,12 @@ namespace TerrainTools.Core
 
     public static class SharpnessModifier
     {
-        public static void SetPower(Player player, float power)
+        /// <summary>Steps the selected tool's smooth power by the delta.</summary>
+        public static void SetPower(Player player, float delta)
         {
             Piece piece = player != null ? player.GetSelectedPiece() : null;
             TerrainOp op = piece != null ? piece.GetComponent<TerrainOp>() : null;
-            if (op != null) op.m_settings.m_smoothPower = Mathf.Clamp(power, 1f, 10f);
+            if (op != null) op.m_settings.m_smoothPower = Mathf.Clamp(op.m_settings.m_smoothPower + delta, 0.5f, 50f);
         }
     }
 }

@@ -302,35 +302,50 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
     }
 
+    /// <summary>UI layout: a rectangle placed in its parent's rectangle by anchors, pivot, position and size (a root fills the screen).</summary>
     public class RectTransform : Transform
     {
         public Vector2 anchoredPosition { get; set; }
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
-        // Stretching anchors add the parent's extent between them to sizeDelta, as in Unity.
-        public Rect rect
+        static Vector2 Mul(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+
+        public Vector2 offsetMin
         {
-            get
-            {
-                Rect p = parent is RectTransform pr ? pr.rect : new Rect(0f, 0f, Screen.width, Screen.height);
-                float w = sizeDelta.x + (anchorMax.x - anchorMin.x) * p.width, h = sizeDelta.y + (anchorMax.y - anchorMin.y) * p.height;
-                return new Rect(-pivot.x * w, -pivot.y * h, w, h);
-            }
+            get => anchoredPosition - Mul(sizeDelta, pivot);
+            set { Vector2 d = value - offsetMin; sizeDelta = sizeDelta - d; anchoredPosition = anchoredPosition + Mul(d, Vector2.one - pivot); }
         }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Mul(sizeDelta, Vector2.one - pivot);
+            set { Vector2 d = value - offsetMax; sizeDelta = sizeDelta + d; anchoredPosition = anchoredPosition + Mul(d, pivot); }
+        }
+
+        /// <summary>The rectangle in screen pixels.</summary>
+        Rect ScreenRect()
+        {
+            Rect p = parent is RectTransform pr ? pr.ScreenRect() : new Rect(0f, 0f, Screen.width, Screen.height);
+            if (!(parent is RectTransform)) return p;
+            float ax = p.x + anchorMin.x * p.width, ay = p.y + anchorMin.y * p.height;
+            float aw = (anchorMax.x - anchorMin.x) * p.width, ah = (anchorMax.y - anchorMin.y) * p.height;
+            float w = aw + sizeDelta.x, h = ah + sizeDelta.y;
+            float px = ax + aw * pivot.x + anchoredPosition.x, py = ay + ah * pivot.y + anchoredPosition.y;
+            return new Rect(px - pivot.x * w, py - pivot.y * h, w, h);
+        }
+
+        public Rect rect { get { Rect r = ScreenRect(); return new Rect(-pivot.x * r.width, -pivot.y * r.height, r.width, r.height); } }
 
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            Rect r = rect;
-            Vector3 p = position;
-            fourCornersArray[0] = new Vector3(p.x + r.xMin, p.y + r.yMin, p.z);
-            fourCornersArray[1] = new Vector3(p.x + r.xMin, p.y + r.yMax, p.z);
-            fourCornersArray[2] = new Vector3(p.x + r.xMax, p.y + r.yMax, p.z);
-            fourCornersArray[3] = new Vector3(p.x + r.xMax, p.y + r.yMin, p.z);
+            Rect r = ScreenRect();
+            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
+            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
+            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
+            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
     }
 
