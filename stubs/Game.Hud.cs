@@ -80,7 +80,6 @@ public class Hud : MonoBehaviour
     public GameObject m_loadingProgress;
     public RectTransform m_pieceHealthRoot;
     public GuiBar m_pieceHealthBar;
-    public bool m_userHidden;
     TextMeshProUGUI m_healthText;
     TextMeshProUGUI m_pieceDescription;
     CanvasGroup m_loadingScreen;
@@ -121,7 +120,7 @@ public class Hud : MonoBehaviour
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow.activeSelf;
     public static bool InRadial() => false;
-    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+    public static bool IsUserHidden() => false;
     public static void HidePieceSelection() { if (instance != null) instance.m_pieceSelectionWindow.SetActive(false); }
 
     public void TogglePieceSelection()

@@ -51,7 +51,6 @@ public static class ZInput
 
     /// <summary>Holds or lets go of a key; GetKeyDown is true on the next frame after it goes down.</summary>
     public static void SetKey(KeyCode key, bool held) => Set("key:" + key, held);
-    public static void SetButton(string name, bool held) => Set(name, held);
     /// <summary>One frame of scrolling (positive = up).</summary>
     public static void SetScroll(float delta) => s_scroll = delta;
 
@@ -250,10 +249,8 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public EffectList m_repairItemDoneEffects = new EffectList();
-    /// <summary>Extensions built next to the station; each adds a level.</summary>
-    public int m_extensions;
-
-    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? m_extensions : 0);
+    /// <summary>No extensions are built here, so every station is at level 1.</summary>
+    public int GetLevel(bool checkExtensions = true) => 1;
 
     /// <summary>Using a station makes it the player's current one and opens the crafting window.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -408,7 +408,6 @@ namespace StandIn
     {
         public const float Step = 0.05f;
         public static float Now { get; private set; }
-        public static int Count { get; private set; }
         /// <summary>Runs at the end of every frame (the game stand-in clears its pressed keys here).</summary>
         public static event Action EndOfFrame;
 
@@ -461,7 +460,6 @@ namespace StandIn
         public static void Frame()
         {
             Now += Step;
-            Count++;
             s_live.RemoveAll(b => b == null);
             MonoBehaviour[] live = s_live.ToArray();
             foreach (MonoBehaviour b in live)
