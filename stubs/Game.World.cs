@@ -73,7 +73,7 @@ public class ZNetScene : MonoBehaviour
     void Awake() { instance = this; }
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p != null && p.name == name);
     public bool IsAreaReady(Vector3 point) => true;
-    public new void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }
 
 public class ObjectDB : MonoBehaviour
