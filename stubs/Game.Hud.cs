@@ -89,10 +89,10 @@ public class Hud : MonoBehaviour
     /// <summary>Builds the Hud's objects (inactive), sets its fields, then wakes it as the game scene would.</summary>
     public static Hud Create(Sprite loadingArt)
     {
+        GameObject Child(string name, Transform parent) => World.Child(name, parent);
         var root = new GameObject("hudroot", typeof(RectTransform));
         root.SetActive(false);
         Hud hud = root.AddComponent<Hud>();
-        GameObject Child(string name, Transform parent) { var g = new GameObject(name, typeof(RectTransform)); g.transform.SetParent(parent, false); return g; }
         hud.m_healthText = Child("HealthText", root.transform).AddComponent<TextMeshProUGUI>();
         hud.m_pieceHealthRoot = (RectTransform)Child("PieceHealthRoot", root.transform).transform;
         hud.m_pieceHealthBar = Child("PieceHealthBar", hud.m_pieceHealthRoot).AddComponent<GuiBar>();

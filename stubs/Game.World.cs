@@ -161,7 +161,7 @@ public static class World
     public const float GroundLevel = 32f;
     static GameObject s_prefabRoot;
 
-    static GameObject Child(string name, Transform parent)
+    internal static GameObject Child(string name, Transform parent)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);

@@ -16,10 +16,11 @@ namespace FenbeTec.Tests
         readonly StringBuilder m_log = new StringBuilder();
         public readonly string Root = Path.Combine(Path.GetTempPath(), "clienttweaks-tests-" + Guid.NewGuid().ToString("N"));
 
-        sealed class Tee : TextWriter
+        /// <summary>Keeps what the game prints (the log) for the tests to read.</summary>
+        sealed class LogCapture : TextWriter
         {
-            readonly TextWriter m_out; readonly StringBuilder m_into;
-            public Tee(TextWriter o, StringBuilder into) { m_out = o; m_into = into; }
+            readonly StringBuilder m_into;
+            public LogCapture(StringBuilder into) { m_into = into; }
             public override Encoding Encoding => Encoding.UTF8;
             public override void Write(char c) { lock (m_into) m_into.Append(c); }
             public override void WriteLine(string s) { lock (m_into) m_into.Append(s).Append('\n'); }
@@ -27,7 +28,7 @@ namespace FenbeTec.Tests
 
         public GameFixture()
         {
-            System.Console.SetOut(new Tee(System.Console.Out, m_log));
+            System.Console.SetOut(new LogCapture(m_log));
             Assert.NotNull(Host.Start(Root));
         }
 
