@@ -83,11 +83,11 @@ namespace FenbeTec.Example
         {
             string root = args.Length > 0 ? args[0] : "BepInEx";
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 30f;
-            Player p = Host.Start(root, args.Skip(2).SelectMany(Host.Extra).ToArray());
-            System.Console.WriteLine("[Example] local player in the world: " + (p != null) + "; running " + seconds + " s of game time");
+            bool started = Host.Start(root, args.Skip(2).SelectMany(Host.Extra).ToArray()) != null;
+            System.Console.WriteLine("[Example] local player in the world: " + started + "; running " + seconds + " s of game time");
             StandIn.Frames.Run(seconds);
             System.Console.WriteLine("[Example] done after " + StandIn.Frames.Now.ToString("0.0") + " s of game time");
-            return p != null ? 0 : 1;
+            return started ? 0 : 1;
         }
     }
 }

@@ -97,7 +97,7 @@ namespace FenbeTec.Tests
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return output;
+                return output + "[exit " + p.ExitCode + "]";
             }
         }
     }

@@ -43,6 +43,7 @@ namespace FenbeTec.Tests
             Assert.Contains("PASS deathrecap on", log);
             Assert.DoesNotContain("sundial", log);
             Assert.Contains("selftest done, 0 FAIL", log);
+            Assert.EndsWith("[exit 0]", log);
         }
     }
 }
