@@ -1,6 +1,7 @@
 // Stand-in for the game's screens (global namespace): the Hud (crosshair piece health, piece info,
 // the build menu, the black screen and loading panel), messages, the camera, the windows that take
-// input (chat, console, menu, inventory, map, store, text boxes), the boot screen (SceneLoader), the
+// input (chat, console, menu, inventory, map, store, text boxes; only chat, the menu and the inventory
+// open here), the boot screen (SceneLoader), the
 // main menu (FejdStartup) and Localization. Nothing is drawn; each keeps the state a player would see.
 using System;
 using System.Collections.Generic;
@@ -224,8 +225,7 @@ public class Chat : MonoBehaviour
 
 public class Console : MonoBehaviour
 {
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => false;
 }
 
 public class Menu : MonoBehaviour
@@ -246,35 +246,30 @@ public class InventoryGui : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public static bool m_open, m_textInput;
-    public static bool IsOpen() => m_open;
-    public static bool InTextInput() => m_textInput;
+    public static bool IsOpen() => false;
+    public static bool InTextInput() => false;
 }
 
 public class StoreGui : MonoBehaviour
 {
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => false;
 }
 
 public class TextInput : MonoBehaviour
 {
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => false;
 }
 
 public class TextViewer : MonoBehaviour
 {
     public static TextViewer instance;
-    public bool m_visible;
     void Awake() { instance = this; }
-    public bool IsVisible() => m_visible;
+    public bool IsVisible() => false;
 }
 
 public class PlayerCustomizaton : MonoBehaviour
 {
-    public static bool m_barberVisible;
-    public static bool IsBarberGuiVisible() => m_barberVisible;
+    public static bool IsBarberGuiVisible() => false;
 }
 
 /// <summary>The boot screen: it loads for a few seconds under its loading picture, then hands over to the main menu.</summary>

@@ -69,7 +69,6 @@ namespace ComfyGizmo
         /// <summary>The rotator with its three circles; null until Initialize.</summary>
         public static GameObject _defaultRotator;
         static Quaternion s_rotation = Quaternion.identity;
-        static Vector3 s_scale = Vector3.one;
 
         public static void Initialize()
         {
@@ -85,9 +84,10 @@ namespace ComfyGizmo
         public static void HideGizmos() { if (_defaultRotator != null) _defaultRotator.SetActive(false); }
         public static object GetRotation() => s_rotation;
         public static void ResetRotation() => s_rotation = Quaternion.identity;
-        public static void SetActiveXScale(float scale) => s_scale.x = scale;
-        public static void SetActiveYScale(float scale) => s_scale.y = scale;
-        public static void SetActiveZScale(float scale) => s_scale.z = scale;
+        // The active circle's size: the circles are not drawn here.
+        public static void SetActiveXScale(float scale) { }
+        public static void SetActiveYScale(float scale) { }
+        public static void SetActiveZScale(float scale) { }
 
         /// <summary>One snap step (half a turn over SnapDivisions) about the axis.</summary>
         public static void Rotate(Vector3 axis)

@@ -78,7 +78,7 @@ namespace FenbeTec.Tests
         public static Piece PieceOf(ItemDrop.ItemData tool, string name) => tool.m_shared.m_buildPieces.m_pieces.Find(p => p.name == name).GetComponent<Piece>();
 
         /// <summary>The text of the build menu's piece description.</summary>
-        public static string PieceDescription => (string)Field<object>(Hud.instance, "m_pieceDescription").GetType().GetProperty("text").GetValue(Field<object>(Hud.instance, "m_pieceDescription"));
+        public static string PieceDescription => Field<TMPro.TextMeshProUGUI>(Hud.instance, "m_pieceDescription").text;
 
         public static T Field<T>(object on, string name) => (T)HarmonyLib.AccessTools.Field(on.GetType(), name).GetValue(on);
 
