@@ -293,15 +293,21 @@ namespace FenbeTec
                     // Earlier steps write the server flags on the shared Balance, so they are
                     // reset before each step, not only at the end.
                     RestoreServer(server);
-                    while (true)
+                    // a step still suspended when Run is disposed (the time limit) is disposed too,
+                    // so its own finally puts back what it changed
+                    try
                     {
-                        bool more;
-                        // a step that throws must not take the rest with it
-                        try { more = part.MoveNext(); }
-                        catch (Exception ex) { Check("selftest part", false, "exception: " + ex.GetType().Name + ": " + ex.Message + " " + ex.StackTrace); more = false; }
-                        if (!more) break;
-                        yield return part.Current;
+                        while (true)
+                        {
+                            bool more;
+                            // a step that throws must not take the rest with it
+                            try { more = part.MoveNext(); }
+                            catch (Exception ex) { Check("selftest part", false, "exception: " + ex.GetType().Name + ": " + ex.Message + " " + ex.StackTrace); more = false; }
+                            if (!more) break;
+                            yield return part.Current;
+                        }
                     }
+                    finally { if (part is IDisposable) ((IDisposable)part).Dispose(); }
                 }
             }
             finally

@@ -273,7 +273,8 @@ namespace FenbeTec
                 {
                     Check("selftest", false, "timed out after " + N(Limit, "0") + " s");
                     // Disposing a suspended iterator runs its pending finally blocks. This puts
-                    // Run's captured switches and server flags back on a timeout.
+                    // back what the suspended part changed, then Run's captured switches and
+                    // server flags, on a timeout.
                     IDisposable dispose = run as IDisposable;
                     if (dispose != null) try { dispose.Dispose(); } catch (Exception) { }
                     break;
@@ -350,11 +351,21 @@ namespace FenbeTec
                     Switches(null, true);
                     RestoreServer(server);
                     bool go = true;
-                    while (go)
+                    // Disposing Run while a part is suspended (the time limit in Wrap) disposes
+                    // that part too, so its own finally puts back what it changed.
+                    try
                     {
-                        try { go = part.MoveNext(); }
-                        catch (Exception ex) { Check("selftest part", false, "exception: " + ex.GetType().Name + ": " + ex.Message + " " + ex.StackTrace); go = false; }
-                        if (go) yield return part.Current;
+                        while (go)
+                        {
+                            try { go = part.MoveNext(); }
+                            catch (Exception ex) { Check("selftest part", false, "exception: " + ex.GetType().Name + ": " + ex.Message + " " + ex.StackTrace); go = false; }
+                            if (go) yield return part.Current;
+                        }
+                    }
+                    finally
+                    {
+                        IDisposable dispose = part as IDisposable;
+                        if (dispose != null) dispose.Dispose();
                     }
                 }
             }

@@ -68,6 +68,7 @@ namespace FenbeTec
 
         static volatile bool ready;
         static int building;
+        static readonly object buildLock = new object();
         internal static volatile string BuildError;
         internal static bool Ready { get { return ready; } }
 
@@ -77,7 +78,7 @@ namespace FenbeTec
             if (Interlocked.Exchange(ref building, 1) != 0) return;
             ThreadPool.QueueUserWorkItem(delegate (object state)
             {
-                try { Build(); ready = true; }
+                try { lock (buildLock) if (!ready) { Build(); ready = true; } }
                 catch (Exception ex) { BuildError = ex.Message; }
             });
         }
@@ -92,9 +93,9 @@ namespace FenbeTec
         // sunrise and sunset fractions.
         internal static void Paint(double frac, double sunrise, double sunset, byte[] rgba)
         {
-            // If the worker has not finished, this builds on the calling thread, and the worker
-            // may be writing the same arrays at the same time.
-            if (!ready) { Build(); ready = true; }
+            // If the worker has not finished, this waits for it; if none has built the planes,
+            // this builds them on the calling thread.
+            if (!ready) lock (buildLock) if (!ready) { Build(); ready = true; }
             // The solar-noon fraction is the midpoint of sunrise and sunset; hs turns half the day
             // length into radians, clamped so the day is never shorter than 0.02 or longer than
             // 0.98 of a turn.
@@ -335,7 +336,7 @@ namespace FenbeTec
                                 double side = u - fu - (v - fvv);
                                 // The shade ring is 0.01 wider than the rivet and covers only the
                                 // side where side > 0, at most 60% strength.
-                                dv = Cov(dist + 0.01, SPX) * (0.5 + 0.5 * Math.Sign(side)) * 0.6;
+                                dv = Cov(dist - 0.01, SPX) * (0.5 + 0.5 * Math.Sign(side)) * 0.6;
                                 fR = fR * (1 - dv) + RivetShade.R * dv; fG = fG * (1 - dv) + RivetShade.G * dv; fB = fB * (1 - dv) + RivetShade.B * dv;
                             }
                         }

@@ -191,7 +191,7 @@ namespace FenbeTec
             g.GetComponentsInChildren(true, s_psr);
             for (int i = 0; i < s_psr.Count; i++)
             {
-                if (s_psr[i] != null && !s_psr[i].enabled)
+                if (s_psr[i] != null && !s_psr[i].enabled && st.Hidden.Contains(s_psr[i]))
                     s_psr[i].enabled = true;
             }
             s_psr.Clear();

@@ -31,6 +31,28 @@ namespace FenbeTec.Tests
             finally { LoadingArt.Switch.Value = true; }
         }
 
+        [Fact]
+        public void APaintWhileTheWorkerBuildsWaitsForIt()
+        {
+            var hidden = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            byte[] want = new byte[SkyforgeDial.N * SkyforgeDial.N * 4], got = new byte[want.Length];
+            SkyforgeDial.Paint(0.3, DialPainter.Sunrise, DialPainter.Sunset, want);
+            for (int i = 0; i < 3; i++)
+            {
+                // As at the boot: nothing built yet, the worker started, and a paint at once.
+                typeof(SkyforgeDial).GetField("ready", hidden).SetValue(null, false);
+                typeof(SkyforgeDial).GetField("building", hidden).SetValue(null, 0);
+                typeof(SkyforgeDial).GetField("seasonRise", hidden).SetValue(null, -1.0);
+                SkyforgeDial.BuildAsync();
+                SkyforgeDial.Paint(0.3, DialPainter.Sunrise, DialPainter.Sunset, got);
+                Assert.Equal(want, got);
+                // And once the worker is done.
+                System.Threading.Thread.Sleep(500);
+                SkyforgeDial.Paint(0.3, DialPainter.Sunrise, DialPainter.Sunset, got);
+                Assert.Equal(want, got);
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -4,6 +4,22 @@ using Xunit;
 
 namespace FenbeTec.Tests
 {
+    /// <summary>The game frozen for 480 s of real time, once the death recap has been shown and the player lives again
+    /// (loaded, with the rest of this assembly's plugins, only by the example runs that name it).</summary>
+    [BepInPlugin("fenbetec.tests.freeze", "Freeze", "1.0.0")]
+    public class Freeze : BaseUnityPlugin
+    {
+        bool m_done;
+
+        void Update()
+        {
+            Player p = Player.m_localPlayer;
+            if (m_done || DeathRecap.LastShown == null || p == null || p.IsDead()) return;
+            m_done = true;
+            typeof(StandIn.Frames).GetProperty("Now").SetValue(null, StandIn.Frames.Now + 480f);
+        }
+    }
+
     // The in-game self-test, started by its trigger file.
     [Collection("game")]
     public class SelfTestTests
@@ -44,6 +60,14 @@ namespace FenbeTec.Tests
             Assert.DoesNotContain("sundial", log);
             Assert.Contains("selftest done, 0 FAIL", log);
             Assert.EndsWith("[exit 0]", log);
+        }
+
+        [Fact]
+        public void TimeOutInTheMiddleOfAPartStillPutsThatPartBack()
+        {
+            string log = Play.RunExample(600f, new[] { ("FenbeTec.autotest.txt", "deathrecap\n") }, typeof(Freeze).Assembly.Location);
+            Assert.Contains("FAIL selftest: timed out after 480 s", log);
+            Assert.Contains("PASS deathrecap: bag put back", log);
         }
     }
 }

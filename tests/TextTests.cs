@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FenbeTec.Tests
 {
-    /// <summary>Stands in for the old Building Health Display mod (loaded only by the stand-aside test).</summary>
+    /// <summary>Stands in for the old Building Health Display mod (loaded, with the rest of this assembly's plugins, only by the example runs that name it).</summary>
     [BepInPlugin(BuildingHealthHud.OldModGuid, "Building Health Display", "1.0.0")]
     public class OldBuildingHealthDisplay : BaseUnityPlugin { }
 
