@@ -102,7 +102,7 @@ namespace FenbeTec
 
                 TerrainOp opRaise = OpOf(pRaise);
                 opLevel = OpOf(pLevel);
-                float maxRadius = Mathf.Max(0.5f, AtmClient.MaxRadius());
+                float maxRadius = Mathf.Max(AtmClient.MinRadius, AtmClient.MaxRadius());
                 float baseRaise = AtmClient.BaseRadius(opRaise);
                 float baseLevelDefault = AtmClient.BaseRadius(opLevel);
                 sharpnessBase = opLevel != null && opLevel.m_settings != null
@@ -189,11 +189,11 @@ namespace FenbeTec
                     float sharpnessDefault = opLevel.m_settings.m_smoothPower;
                     // With memory off, ATM's own reset applies and Level is expected back at its
                     // base radius.
-                    float expected2 = rememberOn ? maxRadius : baseLevelDefault;
+                    float expectedRadius = rememberOn ? maxRadius : baseLevelDefault;
                     check("brushmemory " + phrase + ": back to Level -> "
                         + (rememberOn ? "its Max Radius again" : "ATM's reset to default"),
-                        Mathf.Abs(effectDefault - expected2) < 0.01f,
-                        "radius " + R(effectDefault) + ", expected " + R(expected2));
+                        Mathf.Abs(effectDefault - expectedRadius) < 0.01f,
+                        "radius " + R(effectDefault) + ", expected " + R(expectedRadius));
                     // Passes without comparing when SetPower was not found and the sharpness was
                     // never stepped.
                     check("brushmemory " + phrase + ": Level sharpness kept after the tool switch",
@@ -229,8 +229,8 @@ namespace FenbeTec
                     sharpnessDefault = opLevel.m_settings.m_smoothPower;
                     check("brushmemory " + phrase + ": hoe put away and taken out -> "
                         + (rememberOn ? "Level at Max Radius" : "Level at default"),
-                        equipped && Mathf.Abs(effectDefault - expected2) < 0.01f,
-                        "re-equipped " + equipped + ", radius " + R(effectDefault) + ", expected " + R(expected2));
+                        equipped && Mathf.Abs(effectDefault - expectedRadius) < 0.01f,
+                        "re-equipped " + equipped + ", radius " + R(effectDefault) + ", expected " + R(expectedRadius));
                     check("brushmemory " + phrase + ": Level sharpness kept after putting the hoe away",
                         !smoothBefore || (equipped && Mathf.Abs(sharpnessDefault - sharpnessMax) < 0.01f),
                         "smooth power " + R(sharpnessMax) + " -> " + R(sharpnessDefault));

@@ -123,7 +123,7 @@ namespace FenbeTec
 
         internal static string ShownHealthText()
         {
-            Transform t = s_health.T;
+            Transform t = s_health.Transform;
             // Null while the health line is hidden or does not exist.
             return t == null || !t.gameObject.activeSelf ? null : s_health.Text;
         }
@@ -147,10 +147,10 @@ namespace FenbeTec
                 Transform root = hud.m_pieceHealthRoot;
                 // Uses the cached transform while it is still a child of this root. Otherwise it
                 // looks the line up by name.
-                Transform line_ = line.T != null && root != null && line.T.parent == root ? line.T : (root != null ? root.Find(line.Name) : null);
-                if (line_ != null && line_.gameObject.activeSelf)
+                Transform shown = line.Transform != null && root != null && line.Transform.parent == root ? line.Transform : (root != null ? root.Find(line.Name) : null);
+                if (shown != null && shown.gameObject.activeSelf)
                 {
-                    line_.gameObject.SetActive(false);
+                    shown.gameObject.SetActive(false);
                 }
             }
             catch (System.Exception e)
@@ -164,7 +164,7 @@ namespace FenbeTec
         {
             Transform root = hud.m_pieceHealthRoot;
             // The cached line is current only while it is a child of this root.
-            Transform t = line.T;
+            Transform t = line.Transform;
             if (t == null || t.parent != root)
             {
                 Component template = s_healthTextField.GetValue(hud) as Component;
@@ -177,13 +177,13 @@ namespace FenbeTec
                 t = root.Find(line.Name);
                 if (t == null)
                 {
-                    Component line_ = Object.Instantiate(template, root);
-                    t = line_.transform;
+                    Component clone = Object.Instantiate(template, root);
+                    t = clone.transform;
                     t.name = line.Name;
                     // Turned -90 deg to sit beside the bar.
                     t.GetComponent<RectTransform>().localEulerAngles = new Vector3(0f, 0f, -90f);
                 }
-                line.T = t;
+                line.Transform = t;
                 // A fresh line needs its label looked up again.
                 line.Label = null;
                 // A null Text forces the next call to write the string again.
@@ -206,15 +206,15 @@ namespace FenbeTec
                 }
             }
 
-            Component tmp = line.Label;
-            if (tmp == null)
+            Component label = line.Label;
+            if (label == null)
             {
-                tmp = t.GetComponent(tmpType);
-                if (tmp == null)
+                label = t.GetComponent(tmpType);
+                if (label == null)
                 {
                     return;
                 }
-                line.Label = tmp;
+                line.Label = label;
             }
             if (!t.gameObject.activeSelf)
             {
@@ -222,22 +222,21 @@ namespace FenbeTec
             }
             s_shown = true;
 
-            string text;
             // The text is rebuilt only when a number changes. Example: "850/1000 (85%)".
-            if (line.Text == null || first != line.A || second != line.B || percent != line.C)
+            if (line.Text == null || first != line.First || second != line.Second || percent != line.Percent)
             {
-                text = $"{first}/{second} ({percent}%)";
-                line.A = first;
-                line.B = second;
-                line.C = percent;
+                string text = $"{first}/{second} ({percent}%)";
+                line.First = first;
+                line.Second = second;
+                line.Percent = percent;
                 line.Text = text;
-                s_text.SetValue(tmp, text, null);
+                s_text.SetValue(label, text, null);
                 // Makes every character of the new string visible.
-                s_maxChars.SetValue(tmp, text.Length, null);
+                s_maxChars.SetValue(label, text.Length, null);
             }
 
             // Font size is set on every call. Position is written only when it differs.
-            s_fontSize.SetValue(tmp, 18f, null);
+            s_fontSize.SetValue(label, 18f, null);
             RectTransform rect = t as RectTransform ?? t.GetComponent<RectTransform>();
             Vector2 pos = new Vector2(x, 0f);
             if (rect.anchoredPosition != pos)
@@ -256,14 +255,14 @@ namespace FenbeTec
         private sealed class Line
         {
             internal readonly string Name;
-            internal Transform T;
+            internal Transform Transform;
             internal Component Label;
             /// <summary>
             /// int.MinValue never matches a real value shown.
             /// </summary>
-            internal int A = int.MinValue;
-            internal int B;
-            internal int C;
+            internal int First = int.MinValue;
+            internal int Second;
+            internal int Percent;
             internal string Text;
             internal Line(string name) => Name = name;
         }

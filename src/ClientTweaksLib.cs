@@ -207,7 +207,7 @@ namespace FenbeTec
             {
                 string path = Path.Combine(Paths.ConfigPath, Guid + ".cfg");
                 if (!File.Exists(path)) { return null; }
-                string section2 = null;
+                string current = null;
                 foreach (string raw in File.ReadAllLines(path))
                 {
                     string l = raw.Trim();
@@ -215,10 +215,10 @@ namespace FenbeTec
                     // never match, since the section there is null.
                     if (l.StartsWith("[") && l.EndsWith("]"))
                     {
-                        section2 = l.Substring(1, l.Length - 2).Trim();
+                        current = l.Substring(1, l.Length - 2).Trim();
                         continue;
                     }
-                    if (l.Length == 0 || l.StartsWith("#") || section2 != section) { continue; }
+                    if (l.Length == 0 || l.StartsWith("#") || current != section) { continue; }
                     int eq = l.IndexOf('=');
                     // eq > 0 skips lines that start with '='. The first matching key in the
                     // section wins, and "ToggleKey = None" gives "None".
@@ -540,14 +540,14 @@ namespace FenbeTec
             s_text = UnityEngine.Object.Instantiate(tip, s_box.transform);
             s_text.gameObject.name = "ZalneNexDeathRecapText";
             s_text.gameObject.SetActive(true);
-            RectTransform trt = s_text.transform as RectTransform;
-            if (trt != null)
+            RectTransform textRect = s_text.transform as RectTransform;
+            if (textRect != null)
             {
-                trt.anchorMin = Vector2.zero;
-                trt.anchorMax = Vector2.one;
-                trt.pivot = new Vector2(0.5f, 0.5f);
-                trt.offsetMin = new Vector2(PadX, PadY);
-                trt.offsetMax = new Vector2(-PadX, -PadY);
+                textRect.anchorMin = Vector2.zero;
+                textRect.anchorMax = Vector2.one;
+                textRect.pivot = new Vector2(0.5f, 0.5f);
+                textRect.offsetMin = new Vector2(PadX, PadY);
+                textRect.offsetMax = new Vector2(-PadX, -PadY);
             }
             SetProp(s_text, "fontSize", BaseFont);
             // Auto sizing is off so the size Fit sets holds. Wrapping is off so the measured width
@@ -573,31 +573,31 @@ namespace FenbeTec
             RectTransform rt = s_box != null ? s_box.transform as RectTransform : null;
             if (rt == null) { return; }
             Vector2 size = new Vector2(700f, 600f);
-            bool need = PendingRows > MaxLines;
+            bool tall = PendingRows > MaxLines;
             float font = BaseFont;
             RectTransform parent = rt.parent as RectTransform;
             // Usable height is the parent's height down to the box's top anchor, less 10. A 1080
             // parent gives 854 normally and 1026.8 when tall. The fallback of 1000 covers a parent
             // that is missing or at most 100 tall.
             float usable = (parent != null && parent.rect.height > 100f)
-                ? parent.rect.height * (need ? TallTop : NormalTop) - 10f
+                ? parent.rect.height * (tall ? TallTop : NormalTop) - 10f
                 : UsableHeight;
             // Only lists longer than MaxLines shrink the font, header line included. Example in a
             // 1080 tall parent: usable = 1080 * 0.96 - 10 = 1026.8, and 30 rows give (1026.8 - 36
             // - 6) / (30 * 1.35) ≈ 24.3. Forty rows give about 18.2, and the floor is 14.
-            if (need) { font = Mathf.Clamp((usable - 2f * PadY - 6f) / (PendingRows * LineHeight), MinFont, BaseFont); }
+            if (tall) { font = Mathf.Clamp((usable - 2f * PadY - 6f) / (PendingRows * LineHeight), MinFont, BaseFont); }
             SetProp(s_text, "fontSize", font);
-            rt.anchorMin = new Vector2(0.5f, need ? TallTop : NormalTop);
-            rt.anchorMax = new Vector2(0.5f, need ? TallTop : NormalTop);
+            rt.anchorMin = new Vector2(0.5f, tall ? TallTop : NormalTop);
+            rt.anchorMax = new Vector2(0.5f, tall ? TallTop : NormalTop);
             try
             {
-                System.Reflection.MethodInfo gm = s_text.GetType().GetMethod(
+                System.Reflection.MethodInfo measure = s_text.GetType().GetMethod(
                     "GetPreferredValues", new Type[] { typeof(string) });
                 // The measure uses the font size set just above, so it must come after that line.
-                object v = gm != null ? gm.Invoke(s_text, new object[] { Pending }) : null;
-                if (v is Vector2)
+                object measured = measure != null ? measure.Invoke(s_text, new object[] { Pending }) : null;
+                if (measured is Vector2)
                 {
-                    Vector2 pref = (Vector2)v;
+                    Vector2 pref = (Vector2)measured;
                     if (pref.x > 1f && pref.y > 1f)
                     {
                         // Width is the text plus 68, kept in 380..1400. Height is the text plus

@@ -65,7 +65,7 @@ namespace FenbeTec
             }
             if (ArrowTurnPresent)
             {
-                ClientTweaksPlugin.Log.LogInfo("Gizmo cycle: ZalneNex Arrow Turn (zalnenex.arrowturn" +
+                ClientTweaksPlugin.Log.LogInfo("Gizmo cycle: ZalneNex Arrow Turn (" + ArrowTurnCfg.Guid +
                     ") cycles Gizmo itself (its [Gizmo] ToggleKey is set) - standing aside. Set it to None to use this.");
                 return false;
             }
@@ -143,7 +143,7 @@ namespace FenbeTec
                 Patches info = Harmony.GetPatchInfo(M_getRotationAxis);
                 // This checks this mod's own Harmony id, not Gizmo's, to tell whether the axis
                 // lock actually took hold.
-                return info != null && info.Owners.Contains("zalnenex.clienttweaks");
+                return info != null && info.Owners.Contains(ClientTweaksPlugin.GUID);
             }
         }
 
@@ -257,16 +257,16 @@ namespace FenbeTec
         private static bool Step()
         {
             bool patched = IsGizmoPatched();
-            int s = State;
+            int state = State;
             // If Gizmo's patches were removed or restored outside this cycle, the real patch state
             // wins over the stored State, so the cycle resumes from what is actually applied.
-            if (s != GZ_OFF && !patched) s = GZ_OFF;
-            if (s == GZ_OFF && patched) s = GZ_NORMAL;
+            if (state != GZ_OFF && !patched) state = GZ_OFF;
+            if (state == GZ_OFF && patched) state = GZ_NORMAL;
             // NORMAL and TILT Z both lead to OFF; OFF leads to TURN. NORMAL is never reached again
             // by the key, only by BackToNormal, StartEnabled or a restore.
-            int next = s == GZ_OFF ? GZ_TURN
-                     : s == GZ_TURN ? GZ_TILT_X
-                     : s == GZ_TILT_X ? GZ_TILT_Z
+            int next = state == GZ_OFF ? GZ_TURN
+                     : state == GZ_TURN ? GZ_TILT_X
+                     : state == GZ_TILT_X ? GZ_TILT_Z
                      : GZ_OFF;
 
             if (next == GZ_OFF)
@@ -306,18 +306,18 @@ namespace FenbeTec
         {
             try
             {
-                int m = Lock;
+                int locked = Lock;
                 // Any Lock value outside the three lock states, including NORMAL and OFF, leaves
                 // the choice of axis to Gizmo.
-                if (m != GZ_TURN && m != GZ_TILT_X && m != GZ_TILT_Z) return true;
+                if (locked != GZ_TURN && locked != GZ_TILT_X && locked != GZ_TILT_Z) return true;
                 if (!Features.On(Features.GizmoCycle)) return true;
                 // Only the main key of each shortcut is checked; modifier keys are ignored.
                 if (KeyHeld(P_xKey) || KeyHeld(P_zKey)) return true;    // Gizmo's X/Z rotation keys win
-                MethodInfo setScale = m == GZ_TURN ? M_setYScale : (m == GZ_TILT_X ? M_setXScale : M_setZScale);
+                MethodInfo setScale = locked == GZ_TURN ? M_setYScale : (locked == GZ_TILT_X ? M_setXScale : M_setZScale);
                 // The forced scale is set on every call while the lock lasts, so it stays on the
                 // locked axis even if Gizmo resets it between calls.
                 setScale.Invoke(null, new object[] { 1.5f });
-                __result = m == GZ_TURN ? Vector3.up : (m == GZ_TILT_X ? Vector3.right : Vector3.forward);
+                __result = locked == GZ_TURN ? Vector3.up : (locked == GZ_TILT_X ? Vector3.right : Vector3.forward);
                 return false;
             }
             catch (Exception e) { Quiet.Once("GizmoCycle: axis lock (Gizmo picks the axis itself)", e); return true; }
@@ -500,10 +500,10 @@ namespace FenbeTec
             {
                 if (F_placeRotationDegrees != null)
                 {
-                    float g = (float)F_placeRotationDegrees.GetValue(p);
+                    float degrees = (float)F_placeRotationDegrees.GetValue(p);
                     // A zero or unreadable step size falls back to 22.5, so the division in
                     // SetGizmo never divides by zero.
-                    if (g > 0.01f) deg = g;
+                    if (degrees > 0.01f) deg = degrees;
                 }
             }
             catch (Exception) { }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -69,7 +70,7 @@ namespace FenbeTec
 
         private sealed class Lines { internal string Add; internal Balance For; internal int WorldLevel;
             internal float Health; internal int Comfort; internal Piece.ComfortGroup Group; internal WearNTear.MaterialType Material; }
-        private static readonly System.Collections.Generic.Dictionary<Piece, Lines> s_lines = new System.Collections.Generic.Dictionary<Piece, Lines>();
+        private static readonly Dictionary<Piece, Lines> s_lines = new Dictionary<Piece, Lines>();
 
         private static void AddLines(Hud __instance, Piece piece)
         {
@@ -99,17 +100,17 @@ namespace FenbeTec
         {
             WearNTear wnt = piece.GetComponent<WearNTear>();
             if (wnt == null) return null;
-            float floor;
+            float health;
             try
             {
-                floor = wnt.m_health;
+                health = wnt.m_health;
                 // Scales by world level. For example, health 1000, level 2 and multiplier 0.5 give
                 // 1000 + 2 * 0.5 * 1000 = 2000.
                 if (Game.m_worldLevel > 0 && Game.instance != null)
-                    floor += Game.m_worldLevel * Game.instance.m_worldLevelPieceHPMultiplier * floor;
+                    health += Game.m_worldLevel * Game.instance.m_worldLevelPieceHPMultiplier * health;
                 // Scaled health of 1000000 or more is shown as Unbreakable instead of a number.
-                string line = floor >= 1000000f ? "<color=#8fd16a>Unbreakable</color>"
-                    : "<color=#8fd16a>Health " + Mathf.RoundToInt(floor) + "</color>";
+                string line = health >= 1000000f ? "<color=#8fd16a>Unbreakable</color>"
+                    : "<color=#8fd16a>Health " + Mathf.RoundToInt(health) + "</color>";
                 line += " - " + MaterialName(wnt.m_materialType);
                 if (wnt.m_supports) line += " structure";
                 if (wnt.m_supports && s_matProps != null)
@@ -146,7 +147,7 @@ namespace FenbeTec
         private static string Weaknesses(HitData.DamageModifiers d)
         {
             object box = d;
-            var weak = new System.Collections.Generic.List<string>();
+            var weak = new List<string>();
             foreach (var f in s_dmgFields)
             {
                 if (f.FieldType != typeof(HitData.DamageModifier)) continue;

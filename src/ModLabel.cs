@@ -88,10 +88,10 @@ namespace FenbeTec
             // This uses a reference comparison, not Unity's overloaded ==, so a destroyed or
             // replaced scene clears the cache instead of looking equal to null.
             if (!ReferenceEquals(s_ownerFor, ZNetScene.instance)) { s_owner.Clear(); s_ownerFor = ZNetScene.instance; }
-            string hit;
+            string cached;
             // Cached nulls also hit here, so a prefab with no owner never repeats the reflection
             // call.
-            if (s_owner.TryGetValue(prefab, out hit)) return hit;
+            if (s_owner.TryGetValue(prefab, out cached)) return cached;
             string name = null;
             if (!s_resolved) Resolve();
             if (s_getPrefab != null && s_sourceMod != null)
@@ -113,9 +113,9 @@ namespace FenbeTec
             // This is set before any lookup, so a failed resolve is never retried and the warning
             // is logged at most once.
             s_resolved = true;
-            Type queries = AccessTools.TypeByName("Jotunn.Utils.ModQuery");
-            if (queries == null) return;
-            s_getPrefab = AccessTools.Method(queries, "GetPrefab", new Type[] { typeof(string) });
+            Type modQuery = AccessTools.TypeByName("Jotunn.Utils.ModQuery");
+            if (modQuery == null) return;
+            s_getPrefab = AccessTools.Method(modQuery, "GetPrefab", new Type[] { typeof(string) });
             Type modPrefab = AccessTools.TypeByName("Jotunn.Utils.IModPrefab") ?? AccessTools.TypeByName("Jotunn.Entities.IModPrefab");
             s_sourceMod = modPrefab != null ? modPrefab.GetProperty("SourceMod") : null;
             if (s_getPrefab == null || s_sourceMod == null)
@@ -184,7 +184,7 @@ namespace FenbeTec
             MethodBase tooltip = ZalneNexBalance.ModSplit.TooltipMethod();
             // These values are restored in finally, even if a check throws.
             bool wasSwitch = Switch.Value, wasVanilla = ShowVanilla.Value, wasAll = Features.All.Value;
-            var wmatPatches = new List<KeyValuePair<MethodBase, HarmonyLib.Patch>>();
+            var wmatPatches = new List<KeyValuePair<MethodBase, Patch>>();
             try
             {
                 Features.All.Value = true;
@@ -194,9 +194,9 @@ namespace FenbeTec
                 if (Chainloader.PluginInfos.ContainsKey(WmatGuid))
                 {
                     // WMAT postfixes the same two methods: lift them for the duration of the check
-                    Patch a = Lift(tooltip), b = Lift(s_setup);
-                    if (a != null) wmatPatches.Add(new KeyValuePair<MethodBase, Patch>(tooltip, a));
-                    if (b != null) wmatPatches.Add(new KeyValuePair<MethodBase, Patch>(s_setup, b));
+                    Patch tooltipPatch = Lift(tooltip), setupPatch = Lift(s_setup);
+                    if (tooltipPatch != null) wmatPatches.Add(new KeyValuePair<MethodBase, Patch>(tooltip, tooltipPatch));
+                    if (setupPatch != null) wmatPatches.Add(new KeyValuePair<MethodBase, Patch>(s_setup, setupPatch));
                     // While this is set, Active is true even though the plugin under WmatGuid is
                     // loaded.
                     TestIgnoreWmat = true;
@@ -208,11 +208,11 @@ namespace FenbeTec
                 foreach (GameObject go in ObjectDB.instance.m_items)
                 {
                     if (go == null || go.GetComponent<ItemDrop>() == null) continue;
-                    string prefab = go.name, hit = FamilyGuid(prefab), owner = Owner(prefab);
-                    if (modded == null && hit == null && owner != null) { modded = go; moddedOwner = owner; }
-                    if (family == null && hit != null) family = go;
+                    string prefab = go.name, familyGuid = FamilyGuid(prefab), owner = Owner(prefab);
+                    if (modded == null && familyGuid == null && owner != null) { modded = go; moddedOwner = owner; }
+                    if (family == null && familyGuid != null) family = go;
                     // Wood is taken only if ModQuery credits it to no mod and no family claims it.
-                    if (vanillaItem == null && owner == null && hit == null && prefab == "Wood") vanillaItem = go;
+                    if (vanillaItem == null && owner == null && familyGuid == null && prefab == "Wood") vanillaItem = go;
                 }
                 if (vanillaItem == null) vanillaItem = ObjectDB.instance.GetItemPrefab("Wood");
                 if (modded == null) skip("modlabel modded item", "no item in ObjectDB is credited to a mod by ModQuery");
@@ -280,7 +280,7 @@ namespace FenbeTec
                     if (piece == null) continue;
                     // Family pieces are skipped so that this check covers the ModQuery line rather
                     // than ModSplit's.
-                    if (modPiece == null && FamilyGuid(go.name) == null) { string hit = Owner(go.name); if (hit != null) { modPiece = piece; modPieceOwner = hit; } }
+                    if (modPiece == null && FamilyGuid(go.name) == null) { string owner = Owner(go.name); if (owner != null) { modPiece = piece; modPieceOwner = owner; } }
                     if (vanillaPiece == null && go.name == "woodwall") vanillaPiece = piece;
                     // The scan stops once both pieces are found.
                     if (modPiece != null && vanillaPiece != null) break;
@@ -430,7 +430,7 @@ namespace FenbeTec
         private static PropertyInfo s_text;
         private static Piece s_lastPiece;
         private static string s_lastLine;
-        private static bool s_lastVis;
+        private static bool s_lastShowVanilla;
         private static float s_lastUntil;
 
         /// <summary>
@@ -446,14 +446,14 @@ namespace FenbeTec
             if (piece == null || __instance == null || !ModLabel.Active) return;
             try
             {
-                bool show = ModLabel.ShowVanilla != null && ModLabel.ShowVanilla.Value;
+                bool showVanilla = ModLabel.ShowVanilla != null && ModLabel.ShowVanilla.Value;
                 float now = Time.unscaledTime;
                 // The line is recomputed when the piece changes, when ShowVanilla flips, or once a
                 // second has passed. For example, a hover at t=10.2 reuses the line until t=11.2.
                 // Unscaled time keeps a paused or slowed game from freezing the cache.
-                if (!ReferenceEquals(piece, s_lastPiece) || show != s_lastVis || now >= s_lastUntil)
+                if (!ReferenceEquals(piece, s_lastPiece) || showVanilla != s_lastShowVanilla || now >= s_lastUntil)
                 {
-                    s_lastPiece = piece; s_lastVis = show; s_lastUntil = now + 1f;
+                    s_lastPiece = piece; s_lastShowVanilla = showVanilla; s_lastUntil = now + 1f;
                     // The lookup uses the prefab name rather than the instance's own name.
                     s_lastLine = ModLabel.LineFor(Utils.GetPrefabName(piece.gameObject));
                 }

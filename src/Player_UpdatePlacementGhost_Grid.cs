@@ -162,10 +162,10 @@ namespace FenbeTec
 
                 if (tool != null && tool.m_shared != null)
                 {
-                    string known = tool.m_shared.m_name;
+                    string sharedName = tool.m_shared.m_name;
                     // Both the localized name token and the drop prefab name are checked, so
                     // either one identifies the tool.
-                    if (known == "$item_hoe" || known == "$item_cultivator")
+                    if (sharedName == "$item_hoe" || sharedName == "$item_cultivator")
                     {
                         return false;
                     }
@@ -180,9 +180,8 @@ namespace FenbeTec
                     }
                 }
 
-                GameObject prefab = table != null ? table.GetSelectedPrefab() : null;
-                if (prefab != null &&
-                    (prefab.GetComponent<TerrainOp>() != null || prefab.GetComponent<TerrainModifier>() != null))
+                if (selected != null &&
+                    (selected.GetComponent<TerrainOp>() != null || selected.GetComponent<TerrainModifier>() != null))
                 {
                     return false; // terrain op pieces are left alone
                 }

@@ -59,7 +59,7 @@ namespace FenbeTec
 
         // ---- tabulated, time-independent planes (built once, on a worker) ------
 
-        static float[] a, rimR, rimG, rimB, faceT, faceTO, inner, linK, halo, ovK, ovR, ovG, ovB;
+        static float[] coverage, rimR, rimG, rimB, faceT, faceTO, inner, linK, halo, ovK, ovR, ovG, ovB;
         static float[] gnK, gnR, gnG, gnB, orbG, orbCore, orbIn;
         static float[] rx, ry, pa;               // frame-invariant per-pixel geometry
         static float[] hzK, hzR, hzG, hzB;       // season arms overlay
@@ -99,14 +99,14 @@ namespace FenbeTec
             // The solar-noon fraction is the midpoint of sunrise and sunset; hs turns half the day
             // length into radians, clamped so the day is never shorter than 0.02 or longer than
             // 0.98 of a turn.
-            double sr = (sunrise + sunset) * 0.5;
+            double noon = (sunrise + sunset) * 0.5;
             double hs = Clamp((sunset - sunrise) * 0.5, 0.01, 0.49) * Math.PI * 2; // day half-arc, radians
             // From cos(hs) = -tan(LAT)·tan(dec) at sunrise: a 12-hour day gives hs = π/2 and so
             // dec = 0.
             double dec = Math.Atan(-Math.Cos(hs) / Math.Tan(LAT));                 // sun declination for this day
             // The day fraction is converted to degrees from noon and wrapped into (-180, 180], so
             // frac 0.75 with noon at 0.5 gives +90°, i.e. π/2.
-            double d = DeltaAngle((frac - sr) * 360) * Math.PI / 180;              // angle east of noon, -pi..pi
+            double d = DeltaAngle((frac - noon) * 360) * Math.PI / 180;              // angle east of noon, -pi..pi
             bool lit = Math.Abs(d) < hs;
             // This is the standard solar-altitude formula, sin(alt) = sinφ·sinδ +
             // cosφ·cosδ·cos(d); it is clamped before Asin because rounding can push it just past
@@ -150,7 +150,7 @@ namespace FenbeTec
             for (int n = 0; n < N * N; ++n)
             {
                 int o = n * 4;
-                double k = a[n];
+                double k = coverage[n];
                 // Pixels with no plate coverage are written as fully transparent black and skip
                 // all other work.
                 if (k <= 0)
@@ -224,7 +224,7 @@ namespace FenbeTec
             int total = N * N;
             // Every plane is reallocated here, so each call to Build replaces the arrays that
             // Paint reads.
-            a = new float[total]; rimR = new float[total]; rimG = new float[total]; rimB = new float[total];
+            coverage = new float[total]; rimR = new float[total]; rimG = new float[total]; rimB = new float[total];
             faceT = new float[total]; faceTO = new float[total]; inner = new float[total];
             linK = new float[total]; halo = new float[total];
             ovK = new float[total]; ovR = new float[total]; ovG = new float[total]; ovB = new float[total];
@@ -257,16 +257,16 @@ namespace FenbeTec
                 int h = k - 4;
                 double ang = DialAngle((k - 12) * 15 * Math.PI / 180);
                 // Hours divisible by 3 (6, 9, 12, 15, 18) get longer and wider ticks.
-                bool long_ = (k % 3 == 0);
+                bool longTick = (k % 3 == 0);
                 double r = RayToCircle(ang, 0.81);
-                double rE = RayToCircle(ang, 0.81 + (long_ ? 0.055 : 0.03));
+                double rE = RayToCircle(ang, 0.81 + (longTick ? 0.055 : 0.03));
                 handNx[h] = Math.Sin(ang); handNy[h] = Math.Cos(ang);
                 handSx[h] = r * handNx[h]; handSy[h] = -OY + r * handNy[h];
                 handLen[h] = rE - r;
-                handHw[h] = (long_ ? 3.0 : 1.5) * SPX;
+                handHw[h] = (longTick ? 3.0 : 1.5) * SPX;
             }
 
-            double content = 0.014000000000000002 * Math.Sqrt(2); // tick glow softness
+            double blur = 0.014000000000000002 * Math.Sqrt(2); // tick glow softness
             Rgb windowGlow = Rgb.Lerp(Glow, White, 0.4);
             Rgb gR = Rgb.Lerp(Glow, White, 0.35);
 
@@ -326,14 +326,14 @@ namespace FenbeTec
                         for (int k = 0; k < 12; ++k)
                         {
                             double ang = (k * 30 + 15) * Math.PI / 180;
-                            double fu = 0.965 * Math.Sin(ang), fvv = 0.965 * Math.Cos(ang), dist = Math.Sqrt((u - fu) * (u - fu) + (v - fvv) * (v - fvv)) - 0.022;
+                            double fu = 0.965 * Math.Sin(ang), fv = 0.965 * Math.Cos(ang), dist = Math.Sqrt((u - fu) * (u - fu) + (v - fv) * (v - fv)) - 0.022;
                             // Only points near a rivet are blended, since Cov is already zero at
                             // dist ≥ SPX/2.
                             if (dist <= 0.05)
                             {
                                 dv = Cov(dist, SPX);
                                 fR = fR * (1 - dv) + Rivet.R * dv; fG = fG * (1 - dv) + Rivet.G * dv; fB = fB * (1 - dv) + Rivet.B * dv;
-                                double side = u - fu - (v - fvv);
+                                double side = u - fu - (v - fv);
                                 // The shade ring is 0.01 wider than the rivet and covers only the
                                 // side where side > 0, at most 60% strength.
                                 dv = Cov(dist - 0.01, SPX) * (0.5 + 0.5 * Math.Sign(side)) * 0.6;
@@ -395,10 +395,10 @@ namespace FenbeTec
                                 spokeIn += Cov(Math.Max(Math.Max(-along, along - handLen[k]),
                                     Math.Abs(across) - handHw[k]), SPX);
                                 // The Erf products integrate a box of half-width handHw and length
-                                // handLen under a Gaussian blur of width content, giving a soft
+                                // handLen under a Gaussian blur of width blur, giving a soft
                                 // glow around each tick.
-                                spokeLn += (Erf((handHw[k] - across) / content) + Erf((handHw[k] + across) / content))
-                                    * (Erf(along / content) - Erf((along - handLen[k]) / content)) * 0.25;
+                                spokeLn += (Erf((handHw[k] - across) / blur) + Erf((handHw[k] + across) / blur))
+                                    * (Erf(along / blur) - Erf((along - handLen[k]) / blur)) * 0.25;
                             }
                             double ctT = Math.Min(spokeLn, 1) * 0.22 * GLOW;
                             oR += Glow.R * ctT; oG += Glow.G * ctT; oB += Glow.B * ctT;
@@ -430,7 +430,7 @@ namespace FenbeTec
 
                 }
                 // Divisor 16 = SS·SS.
-                a[n] = (float)(sum / 16); rimR[n] = (float)(sR / 16); rimG[n] = (float)(sG / 16); rimB[n] = (float)(sB / 16);
+                coverage[n] = (float)(sum / 16); rimR[n] = (float)(sR / 16); rimG[n] = (float)(sG / 16); rimB[n] = (float)(sB / 16);
                 faceT[n] = (float)(sTn / 16); faceTO[n] = (float)(sTo / 16); inner[n] = (float)(sIn / 16);
                 linK[n] = (float)(sLin / 16); halo[n] = (float)(sHalo / 16);
                 ovK[n] = (float)(sOK / 16); ovR[n] = (float)(sOR / 16); ovG[n] = (float)(sOG / 16); ovB[n] = (float)(sOB / 16);
@@ -474,7 +474,7 @@ namespace FenbeTec
                 hzK[n] = 1; hzR[n] = hzG[n] = hzB[n] = 0;
                 // The night and star masks are set for every pixel, but arm overlays are built
                 // only on the plate.
-                if (a[n] <= 0) continue;
+                if (coverage[n] <= 0) continue;
                 double dd = 9;
                 for (int k = 0; k < 2; ++k)
                 {
@@ -539,7 +539,7 @@ namespace FenbeTec
             }
             // Overlapping stars can sum above 1, so the total is capped; it is also masked again
             // so no Gaussian tail leaks onto the day side.
-            for (int n = 0; n < N * N; ++n) star[n] = (float)Math.Min(star[n], 1) * night[n];
+            for (int n = 0; n < N * N; ++n) star[n] = Math.Min(star[n], 1) * night[n];
         }
 
         static double seasonRise = -1, seasonSet = -1;
@@ -585,7 +585,7 @@ namespace FenbeTec
         {
             // Solves |(0,-OY) + t(sin, cos)| = R for the positive root; the Max guards against
             // sqrt of a tiny negative value when the pivot sits outside R.
-            double s = Math.Sin(ang), cs = Math.Cos(ang), b = -OY * cs, cd = OY * OY - R * R;
+            double cs = Math.Cos(ang), b = -OY * cs, cd = OY * OY - R * R;
             return -b + Math.Sqrt(Math.Max(b * b - cd, 0));
         }
 
@@ -605,7 +605,7 @@ namespace FenbeTec
             public static Rgb Lerp(Rgb a, Rgb b, double t) { return new Rgb(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t); }
         }
 
-        // ---- baked noise ----
+        // ---- colours and noise ----
 
         static readonly Rgb Glow = new Rgb(0.80, 0.92, 1.0);
         static readonly Rgb White = new Rgb(1.0, 1.0, 1.0);
@@ -645,8 +645,7 @@ namespace FenbeTec
 
         static double VNoise(double x, double y, int cells, int seed)
         {
-            double ext = Extent;
-            double fx = (x + ext) / (2 * ext) * cells - 0.5, fy = (y + ext) / (2 * ext) * cells - 0.5;
+            double fx = (x + Extent) / (2 * Extent) * cells - 0.5, fy = (y + Extent) / (2 * Extent) * cells - 0.5;
             int ix = (int)Math.Floor(fx), iy = (int)Math.Floor(fy);
             double tx = fx - ix, ty = fy - iy;
             tx = tx * tx * (3 - 2 * tx); ty = ty * ty * (3 - 2 * ty);

@@ -440,17 +440,17 @@ namespace FenbeTec
             l.Ours = ourEdges == 4;
             // The test expects exactly one square here; two means a doubled outline.
             l.Squares = (l.Atm ? 1 : 0) + (l.Ours ? 1 : 0) + (l.Own ? 1 : 0);
-            bool sized = SizedHalf(g.name, out float named);
+            bool sized = SizedHalf(g.name, out float sizedHalf);
             Vector3 at = g.transform.position;
             if (sized)
             {
                 // The grid step is the full side in whole metres, so a half of 1.5 gives 3.
-                int snap = Mathf.RoundToInt(named * 2);
+                int snap = Mathf.RoundToInt(sizedHalf * 2);
                 l.Centred = TrySnap(at.x, snap, at.z);
                 // A sized square also needs its longest bar to reach the full side, with 5 cm
                 // slack: a half of 1.5 needs at least 2.95 m. Sloped edges are longer than their
                 // horizontal side, so they still pass.
-                l.Centred = l.Centred && (!l.Ours || longest >= named * 2 - 0.05f);
+                l.Centred = l.Centred && (!l.Ours || longest >= sizedHalf * 2 - 0.05f);
             }
             else
             {
@@ -465,7 +465,7 @@ namespace FenbeTec
                 "), own square " + l.Own + ", ZalneNex edges " + ourEdges +
                 (ourEdges > 0 ? " (longest " + longest.ToString("0.00",
                     CultureInfo.InvariantCulture) + " m)" : "") +
-                (sized ? ", sized " + (named * 2f).ToString("0",
+                (sized ? ", sized " + (sizedHalf * 2f).ToString("0",
                     CultureInfo.InvariantCulture) + " m" : "") +
                 ", at (" + at.x.ToString("0.00", CultureInfo.InvariantCulture) +
                 ", " + at.z.ToString("0.00", CultureInfo.InvariantCulture) + ")";
@@ -491,44 +491,44 @@ namespace FenbeTec
                 return;
             GameObject g = F_ghost.GetValue(p) as GameObject;
 
-            // primary follows only the current ghost. When the player's ghost is replaced or
+            // s_state follows only the current ghost. When the player's ghost is replaced or
             // cleared, the old outline is destroyed and its hidden rings are re-enabled before
             // anything else.
-            State st = primary;
+            State st = s_state;
             if (st != null && st.Ghost != g)
             {
                 Release(st);
                 st = null;
-                primary = null;
+                s_state = null;
             }
             if (g == null)
             {
                 return;
             }
             SquareGhostProbe probe = g.GetComponent<SquareGhostProbe>();
-            Component over = AtmClient.OverlayOn(g);
+            Component overlay = AtmClient.OverlayOn(g);
             if (probe != null)
             {
                 // Counters advance even for ghosts without an overlay, so Report can still log
                 // those.
                 probe.EndFrames++;
-                if (probe.AtmInitAt < 0 && AtmClient.Initialised(over))
+                if (probe.AtmInitAt < 0 && AtmClient.Initialised(overlay))
                     probe.AtmInitAt = probe.EndFrames;
             }
             // Ghosts without ATM's overlay get no State and no outline.
-            if (over == null)
+            if (overlay == null)
             {
                 Report(g, probe, null);
                 return;
             }
             if (st == null)
-                primary = st = new State { Ghost = g };
+                s_state = st = new State { Ghost = g };
             // With the switch off or ATM absent, everything this class changed on the ghost is
             // undone each frame.
             if (!TerrainClient.SquareOn || !AtmClient.Present)
             {
                 Release(st);
-                Report(g, probe, over);
+                Report(g, probe, overlay);
                 return;
             }
             // An inactive ghost keeps its state untouched until it is active again.
@@ -536,16 +536,16 @@ namespace FenbeTec
                 return;
             // Once ATM's overlay has started, the rings hidden earlier are re-enabled. The steps
             // below hide them again this frame if the ghost's own square or ours is drawn.
-            if (st.Hidden.Count > 0 && AtmClient.Initialised(over))
+            if (st.Hidden.Count > 0 && AtmClient.Initialised(overlay))
                 GiveBack(g, st);
             // ATM draws its own square, so ours is hidden to keep a single square. The rings are
             // left as they are.
-            if (AtmClient.BoxLive(over))
+            if (AtmClient.BoxLive(overlay))
             {
                 Show(st, false);
                 if (probe != null)
                     probe.AtmFrames++;
-                Report(g, probe, over);
+                Report(g, probe, overlay);
                 return;
             }
             if (OwnSquare(g, st)) // the ghost draws a square of its own
@@ -554,12 +554,12 @@ namespace FenbeTec
                 // the only one.
                 HideRings(g, st);
                 Show(st, false);
-                Report(g, probe, over);
+                Report(g, probe, overlay);
                 return;
             }
             // Without a template mesh no outline can be built, and the rings then stay visible.
             if (st.Outline == null && !Build(st))
-            { Report(g, probe, over); return; }
+            { Report(g, probe, overlay); return; }
             Vector3 c = g.transform.position;
             // A sized square keeps its position; any other ghost is snapped
             // to the metre grid.
@@ -577,10 +577,10 @@ namespace FenbeTec
             Show(st, true);
             if (probe != null)
                 probe.OurFrames++;
-            Report(g, probe, over);
+            Report(g, probe, overlay);
         }
 
-        private static State primary;
+        private static State s_state;
 
         // Waits out a teleport and until the area around the player is loaded.
         private static IEnumerator Settle(Player p)
