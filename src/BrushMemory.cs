@@ -68,7 +68,7 @@ namespace FenbeTec
 
             string key = s_lastKey;
             // The 0.5 floor keeps the clamp range non-empty if ATM reports a smaller maximum.
-            float max = Mathf.Max(0.5f, AtmClient.MaxRadius());
+            float max = Mathf.Max(AtmClient.MinRadius, AtmClient.MaxRadius());
 
             if (key != s_key)
             {
@@ -92,7 +92,7 @@ namespace FenbeTec
             float current = (float)AtmClient.RadTotal.GetValue(null);
             // Clamped so that base + offset stays within [0.5, max]: with base 2, max 10 and a
             // total of 12, the stored offset is 8.
-            Saved[key] = Mathf.Clamp(baseRadius + current, 0.5f, max) - baseRadius;
+            Saved[key] = Mathf.Clamp(baseRadius + current, AtmClient.MinRadius, max) - baseRadius;
         }
 
         // A tool came into the hand: put its remembered size back, or clear ATM's scroll state.
@@ -102,7 +102,7 @@ namespace FenbeTec
             // An offset within 0.0001 of zero counts as nothing remembered.
             if (Saved.TryGetValue(key, out saved) && Mathf.Abs(saved) > 0.0001f)
             {
-                float target = Mathf.Clamp(orig + saved, 0.5f, max);
+                float target = Mathf.Clamp(orig + saved, AtmClient.MinRadius, max);
                 // Clamped again in case Max Radius has dropped since the size was saved.
                 Saved[key] = target - orig;
                 AtmClient.RadInUse.SetValue(null, true);
@@ -163,8 +163,8 @@ namespace FenbeTec
             Dictionary<string, Dictionary<string, string>> root = ZalneNexBalance.Balance.Current.Extra;
             Dictionary<string, string> terrain;
             // A missing section or key reads as null.
-            string old = root.TryGetValue("terrain", out terrain) && terrain.ContainsKey("sharpness_session_only")
-                ? terrain["sharpness_session_only"] : null;
+            string old = root.TryGetValue("terrain", out terrain) && terrain.ContainsKey(SessionKey)
+                ? terrain[SessionKey] : null;
             if (!set)
             {
                 return old;
@@ -176,11 +176,11 @@ namespace FenbeTec
             }
             if (value == null)
             {
-                terrain.Remove("sharpness_session_only");
+                terrain.Remove(SessionKey);
             }
             else
             {
-                terrain["sharpness_session_only"] = value;
+                terrain[SessionKey] = value;
             }
             return old;
         }

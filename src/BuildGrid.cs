@@ -223,7 +223,7 @@ namespace FenbeTec
             string text = "x " + Mathf.RoundToInt(at.x) + "  z " + Mathf.RoundToInt(at.z)
                 + "  height " + at.y.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m";
             if (onCamera) text += "  (build camera)";
-            Rect r = new Rect(Screen.width * 0.5f - 300f, size * 1.0f, 600f, size * 1.6f);
+            Rect r = new Rect(Screen.width * 0.5f - 300f, size, 600f, size * 1.6f);
             Rect shadow = new Rect(r.x + 1f, r.y + 1f, r.width, r.height);
             // The shadow is drawn first and offset by one pixel, so the light text sits on top of
             // it.
@@ -293,7 +293,7 @@ namespace FenbeTec
 
         private static bool s_resolved;
         private static bool s_broken;
-        private static System.Func<bool> s_inBuildMode;
+        private static Func<bool> s_inBuildMode;
         private static FieldInfo s_activeField;
 
         /// <summary>True while his plugin is loaded.</summary>
@@ -333,8 +333,8 @@ namespace FenbeTec
                 // reflection invoke.
                 if (inMethod != null && inMethod.ReturnType == typeof(bool))
                 {
-                    s_inBuildMode = (System.Func<bool>) System.Delegate.CreateDelegate(
-                        typeof(System.Func<bool>), inMethod);
+                    s_inBuildMode = (Func<bool>) Delegate.CreateDelegate(
+                        typeof(Func<bool>), inMethod);
                     How = "Cartur's Build Camera " + version + " found - while its camera is on, the grid"
                         + " follows the point the camera aims at (read: Valheim_Build_Camera.Utils.InBuildMode())";
                 }
@@ -416,8 +416,7 @@ namespace FenbeTec
         // Returns the world-space point the build grid is centred on this frame and records why (OnCamera, Source).
         internal static Vector3 For(Player player)
         {
-            bool carturCam = CarturCam.Active();
-            if (carturCam && CameraAim(player, out Vector3 aim))
+            if (CarturCam.Active() && CameraAim(player, out Vector3 aim))
             {
                 OnCamera = true;
                 Current = aim;

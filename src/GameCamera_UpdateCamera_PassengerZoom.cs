@@ -26,7 +26,7 @@ namespace FenbeTec
         {
             if (player == null) return null;
             if (player.GetControlledShip() != null) return null;  // steering: own path
-            if (!((Character)player).IsAttachedToShip()) return null;
+            if (!player.IsAttachedToShip()) return null;
             // Check whether the player's attach point sits under a ship.
             Transform ap = player.GetAttachPoint();
             if (ap == null) return null;
@@ -49,8 +49,7 @@ namespace FenbeTec
             {
                 if (__instance == null) return;
                 if (!Features.On(Features.PassengerZoom)) return;
-                Balance bal = Balance.Current;
-                if (!bal.ShipPassengerZoom) return;
+                if (!Balance.Current.ShipPassengerZoom) return;
                 if (!TestPassenger && PassengerShip(Player.m_localPlayer) == null) return;
                 // The current limit is saved before it is overwritten, and the finalizer puts it
                 // back.

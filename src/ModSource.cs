@@ -5,7 +5,7 @@ using HarmonyLib;
 using UnityEngine;
 
 // Jotunn's prefab source mod (optional) - used by the build menu search by mod
-// name (BuildSearchMod.cs). Jotunn is reached via reflection only.
+// name (BuildUiPieceButton_Setup_ModTerm.cs). Jotunn is reached via reflection only.
 namespace FenbeTec
 {
     /// <summary>

@@ -233,12 +233,12 @@ namespace FenbeTec
 
         // the recap's line layouts: "Skill   10.0 -> 9.9   " with a red "(-0.1)" drop, and
         // "Skill   10.0 -> 10.0   (0)" in grey for a skill that lost nothing
-        private static readonly Regex s_recapLine = new Regex("^(.+?)   (\\d+\\.\\d) -> (\\d+\\.\\d)   <color=" + Regex.Escape("#ff6b5b") + ">\\(-(\\d+\\.\\d)\\)</color>$");
+        private static readonly Regex s_recapLine = new Regex("^(.+?)   (\\d+\\.\\d) -> (\\d+\\.\\d)   <color=" + Regex.Escape(DeathRecap.LossColor) + ">\\(-(\\d+\\.\\d)\\)</color>$");
         /// <summary>
         /// The kept-line layout wraps the whole line in the grey colour and ends with "(0)".
         /// RecapMatches expects every line after the drops to look like this.
         /// </summary>
-        private static readonly Regex s_keptLine = new Regex("^<color=" + Regex.Escape("#9a9a9a") + ">(.+?)   (\\d+\\.\\d) -> (\\d+\\.\\d)   \\(0\\)</color>$");
+        private static readonly Regex s_keptLine = new Regex("^<color=" + Regex.Escape(DeathRecap.NoLossColor) + ">(.+?)   (\\d+\\.\\d) -> (\\d+\\.\\d)   \\(0\\)</color>$");
 
         // the server flags captured before the checks and put back however they end
         private sealed class ServerFlags
@@ -257,7 +257,7 @@ namespace FenbeTec
         {
             // Real time, so the Limit also counts the time spent paused.
             float t0 = Time.realtimeSinceStartup;
-            Log("selftest start (ZalneNex Client Tweaks 1.1.8, limit " + N(Limit, "0") + " s); switches now: " + Features.Describe());
+            Log("selftest start (" + ClientTweaksPlugin.NAME + " " + ClientTweaksPlugin.VERSION + ", limit " + N(Limit, "0") + " s); switches now: " + Features.Describe());
             IEnumerator run = Run();
             bool go = true;
             // Run is driven by hand here. C# forbids a yield return inside a try with a catch, so
@@ -343,9 +343,8 @@ namespace FenbeTec
                     DeathRecapTest()
                 } : new[] { DeathRecapTest() };
                 if (onlyDeath) Log("trigger file says \"deathrecap\": only the death recap part runs");
-                foreach (IEnumerator check in checks)
+                foreach (IEnumerator part in checks)
                 {
-                    IEnumerator part = check;
                     // Every part starts from all switches on and the captured server flags,
                     // whatever the previous part left behind.
                     Switches(null, true);
@@ -394,7 +393,7 @@ namespace FenbeTec
         {
             // HaveStatusEffect takes the hashed name, so the hash is computed the same way as the
             // name it is looked up by.
-            int hash = "SE_ZalneNexClock".GetStableHashCode();
+            int hash = Player_Update_Clock.EffectName.GetStableHashCode();
             string[] names = { "on", "Sundial off", "master off", "server [clock] enabled = false", "on again" };
             for (int i = 0; i < names.Length; i++)
             {
@@ -666,7 +665,7 @@ namespace FenbeTec
             else
             {
                 string path = BuildGrid.Settings != null ? BuildGrid.Settings.ConfigFilePath : "";
-                Check("buildgrid settings file", Path.GetFileName(path) == "zalnenex.buildgrid.cfg" && File.Exists(path) && GridState.ToggleKey != null, path + " exists " + File.Exists(path) + ", toggle key " + (GridState.ToggleKey != null ? GridState.ToggleKey.Value.ToString() : "unbound"));
+                Check("buildgrid settings file", Path.GetFileName(path) == BuildGrid.ConfigName && File.Exists(path) && GridState.ToggleKey != null, path + " exists " + File.Exists(path) + ", toggle key " + (GridState.ToggleKey != null ? GridState.ToggleKey.Value.ToString() : "unbound"));
                 string[] names = { "on", "BuildGrid off", "master off", "on again" };
                 for (int i = 0; i < names.Length; i++)
                 {
@@ -696,7 +695,7 @@ namespace FenbeTec
         {
             if (!BuildGrid.Ready) { Skip("gridcam", "the grid is not running"); yield break; }
             CarturCam.Active();
-            if (!CarturCam.Loaded) { Skip("gridcam", "Cartur's Build Camera (com.jekkle.valheim.carturbuildcamera) is not loaded - " + CarturCam.How); yield break; }
+            if (!CarturCam.Loaded) { Skip("gridcam", "Cartur's Build Camera (" + CarturCam.CARTUR_GUID + ") is not loaded - " + CarturCam.How); yield break; }
             // The build camera mod is driven through its own Utils methods and static yaw/pitch
             // fields, found by reflection.
             Type utils = CarturCam.UtilsType;
@@ -1049,7 +1048,7 @@ namespace FenbeTec
         // plain Gizmo back, and the start step follows StartEnabled
         private static IEnumerator GizmoTest(Player p)
         {
-            if (!GizmoCycle.GizmoPresent) { Skip("gizmo", "Gizmo (bruce.valheim.comfymods.gizmo) is not loaded - nothing is patched on purpose"); yield break; }
+            if (!GizmoCycle.GizmoPresent) { Skip("gizmo", "Gizmo (" + GizmoCycle.GizmoGuid + ") is not loaded - nothing is patched on purpose"); yield break; }
             // When the cycle stands aside, its key is never taken, so there is nothing to test.
             if (GizmoCycle.ArrowTurnPresent) { Skip("gizmo", "ZalneNex Arrow Turn is loaded and its [Gizmo] ToggleKey is set - the cycle stands aside on purpose (" + ArrowTurnCfg.Describe() + ")"); yield break; }
             string startResult = GizmoCycle.StartResult;
@@ -1067,7 +1066,7 @@ namespace FenbeTec
             Switches(null, true);
             // Forces the normal step (0) with no lock, so the presses below start from a known
             // state.
-            GizmoCycle.RestoreTo(true, 0, 0);
+            GizmoCycle.RestoreTo(true, GizmoCycle.GZ_NORMAL, GizmoCycle.GZ_NORMAL);
             yield return null;
 
             Vector3 axis = GizmoCycle.AxisNow();
@@ -1084,7 +1083,7 @@ namespace FenbeTec
                 GizmoCycle.LastMessage = null;
                 bool handled = GizmoCycle.OnKey(p);
                 Vector3 now = GizmoCycle.AxisNow();
-                Check("gizmo " + names[i] + ": key does nothing", !handled && GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == 0 && GizmoCycle.LastMessage == null && now == Vector3.up,
+                Check("gizmo " + names[i] + ": key does nothing", !handled && GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == GizmoCycle.GZ_NORMAL && GizmoCycle.LastMessage == null && now == Vector3.up,
                       "key handled " + handled + ", patched " + GizmoCycle.IsGizmoFullyPatched() + ", step " + StepName(GizmoCycle.State) + ", axis " + now + ", message " + (GizmoCycle.LastMessage ?? "none") + " (want unchanged normal Gizmo)");
             }
 
@@ -1092,7 +1091,7 @@ namespace FenbeTec
             yield return null;
             // Starting from normal (0), presses run OFF, TURN, TILT_X, TILT_Z and then wrap to
             // OFF. Normal is only left, never reached again. Seven presses end on TILT_X.
-            int[] steps = { 1, 2, 3, 4, 1, 2, 3 };
+            int[] steps = { GizmoCycle.GZ_OFF, GizmoCycle.GZ_TURN, GizmoCycle.GZ_TILT_X, GizmoCycle.GZ_TILT_Z, GizmoCycle.GZ_OFF, GizmoCycle.GZ_TURN, GizmoCycle.GZ_TILT_X };
             for (int k = 0; k < steps.Length; k++)
             {
                 GizmoCycle.LastMessage = null;
@@ -1101,13 +1100,13 @@ namespace FenbeTec
                 int want = steps[k];
                 bool patched = GizmoCycle.IsGizmoPatched();
                 Vector3 got = patched ? GizmoCycle.AxisNow() : Vector3.zero;
-                Vector3 wantAxis = want == 3 ? Vector3.right : want == 4 ? Vector3.forward : Vector3.up;
+                Vector3 wantAxis = want == GizmoCycle.GZ_TILT_X ? Vector3.right : want == GizmoCycle.GZ_TILT_Z ? Vector3.forward : Vector3.up;
                 // OFF (1) means unpatched with no lock. Every other step needs the patch, Lock
                 // equal to the step, and the axis up, right (TILT_X) or forward (TILT_Z).
-                bool ok = handled && GizmoCycle.State == want && (want == 1 ? !patched && GizmoCycle.Lock == 0 : GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.Lock == want && got == wantAxis);
+                bool ok = handled && GizmoCycle.State == want && (want == GizmoCycle.GZ_OFF ? !patched && GizmoCycle.Lock == GizmoCycle.GZ_NORMAL : GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.Lock == want && got == wantAxis);
                 Check("gizmo on: press " + (k + 1) + " -> " + StepName(want), ok,
                       "key handled " + handled + ", step " + StepName(GizmoCycle.State) + ", Gizmo patched " + patched + ", lock " + StepName(GizmoCycle.Lock) + ", axis " + (patched ? got.ToString() : "-")
-                      + ", message " + (GizmoCycle.LastMessage ?? "none") + " (want " + StepName(want) + (want == 1 ? ", unpatched" : ", patched, axis " + wantAxis) + ")");
+                      + ", message " + (GizmoCycle.LastMessage ?? "none") + " (want " + StepName(want) + (want == GizmoCycle.GZ_OFF ? ", unpatched" : ", patched, axis " + wantAxis) + ")");
             }
 
             // The press sequence above ends on TILT_X, so this turns the feature off live from a
@@ -1116,7 +1115,7 @@ namespace FenbeTec
             yield return null;
             yield return null;
             Vector3 after = GizmoCycle.AxisNow();
-            Check("gizmo GizmoCycle off live (from tilt): plain Gizmo", GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.Lock == 0 && GizmoCycle.State == 0 && after == Vector3.up,
+            Check("gizmo GizmoCycle off live (from tilt): plain Gizmo", GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.Lock == GizmoCycle.GZ_NORMAL && GizmoCycle.State == GizmoCycle.GZ_NORMAL && after == Vector3.up,
                   "patched " + GizmoCycle.IsGizmoFullyPatched() + ", lock " + StepName(GizmoCycle.Lock) + ", step " + StepName(GizmoCycle.State) + ", axis " + after + " (want patched, no lock, axis up)");
             Switches(null, true);
             yield return null;
@@ -1129,7 +1128,7 @@ namespace FenbeTec
             Features.All.Value = false;
             yield return null;
             yield return null;
-            Check("gizmo master off live (from OFF): Gizmo back on", wasOff && GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == 0,
+            Check("gizmo master off live (from OFF): Gizmo back on", wasOff && GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == GizmoCycle.GZ_NORMAL,
                   "was unpatched at OFF " + wasOff + ", patched now " + GizmoCycle.IsGizmoFullyPatched() + ", step " + StepName(GizmoCycle.State) + " (want re-patched, normal)");
             Switches(null, true);
             yield return null;
@@ -1137,16 +1136,16 @@ namespace FenbeTec
             bool startWas = Features.GizmoStartEnabled.Value;
             try
             {
-                GizmoCycle.RestoreTo(true, 0, 0);
+                GizmoCycle.RestoreTo(true, GizmoCycle.GZ_NORMAL, GizmoCycle.GZ_NORMAL);
                 Features.GizmoStartEnabled.Value = true;
                 // With StartEnabled true, the start step must be normal and patched. With false,
                 // it must be OFF and unpatched.
                 GizmoCycle.ApplyStart(true);
-                bool on = GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == 0;
+                bool on = GizmoCycle.IsGizmoFullyPatched() && GizmoCycle.State == GizmoCycle.GZ_NORMAL;
                 string onResult = GizmoCycle.StartResult;
                 Features.GizmoStartEnabled.Value = false;
                 GizmoCycle.ApplyStart(true);
-                bool off = !GizmoCycle.IsGizmoPatched() && GizmoCycle.State == 1;
+                bool off = !GizmoCycle.IsGizmoPatched() && GizmoCycle.State == GizmoCycle.GZ_OFF;
                 Check("gizmo start step", on && off, "StartEnabled true -> \"" + onResult + "\" (on " + on + "); false -> \"" + GizmoCycle.StartResult + "\" (off " + off + ")");
             }
             finally
@@ -1391,7 +1390,7 @@ namespace FenbeTec
                     if (!recapOn)
                     {
                         Check(tag + ": NO recap box at any time (black wait, panel, " + N(hold + 1.5f, "0.0") + " s in the world), nothing pending (fail-first)",
-                              !boxSeen && DeathRecap.Phase == 0 && DeathRecap.Pending == null && DeathRecap.LastShown == shownBefore,
+                              !boxSeen && DeathRecap.Phase == DeathRecap.Idle && DeathRecap.Pending == null && DeathRecap.LastShown == shownBefore,
                               "box seen " + boxSeen + ", phase " + DeathRecap.Phase + ", pending " + (DeathRecap.Pending != null) + ", last shown changed " + (DeathRecap.LastShown != shownBefore));
                     }
                     else
@@ -1418,7 +1417,7 @@ namespace FenbeTec
                         Check(tag + ": held HoldSeconds (3) in the world, full at half of it, fading at the end",
                               Mathf.Abs(held - hold) <= 0.5f && Mathf.Abs(hold - 3f) < 0.01f && midAlpha >= 0.99f && endAlpha > 0.05f && endAlpha < 0.95f,
                               "gone " + N(held, "0.00") + " s after the loading screen (HoldSeconds " + N(hold, "0.0") + "), alpha at " + N(hold * 0.5f, "0.0") + " s " + N(midAlpha, "0.00") + ", at " + N(hold - 0.5f, "0.0") + " s " + N(endAlpha, "0.00"));
-                        Check(tag + ": cleared afterwards (hidden, idle, nothing pending)", !boxActive && DeathRecap.Phase == 0 && DeathRecap.Pending == null,
+                        Check(tag + ": cleared afterwards (hidden, idle, nothing pending)", !boxActive && DeathRecap.Phase == DeathRecap.Idle && DeathRecap.Pending == null,
                               "box active " + boxActive + ", phase " + DeathRecap.Phase + ", pending " + (DeathRecap.Pending != null));
                     }
                     if (respawned == null) { Check(tag, false, "no player to put the skills back on - stopping"); yield break; }
@@ -1440,7 +1439,7 @@ namespace FenbeTec
                 // 44 grey rows plus the header make 45 rows. That is enough to force the font
                 // below 26.
                 for (int h = 0; h < 44; h++)
-                    rows.Add("<color=#9a9a9a>Test skill " + h.ToString("00", CultureInfo.InvariantCulture) + "   10.0 -> 10.0   (0)</color>");
+                    rows.Add("<color=" + DeathRecap.NoLossColor + ">Test skill " + h.ToString("00", CultureInfo.InvariantCulture) + "   10.0 -> 10.0   (0)</color>");
                 bool laid = DeathRecap.TestLayout(string.Join("\n", rows.ToArray()), rows.Count, true);
                 yield return null;
                 yield return null;
@@ -1488,11 +1487,11 @@ namespace FenbeTec
         {
             switch (s)
             {
-                case 2: return "TURN";
-                case 3: return "TILT_X";
-                case 4: return "TILT_Z";
-                // Any other value, including 0, is the normal step.
-                case 1: return "OFF";
+                case GizmoCycle.GZ_TURN: return "TURN";
+                case GizmoCycle.GZ_TILT_X: return "TILT_X";
+                case GizmoCycle.GZ_TILT_Z: return "TILT_Z";
+                // Any other value, including GZ_NORMAL, is the normal step.
+                case GizmoCycle.GZ_OFF: return "OFF";
             }
             return "normal";
         }
@@ -1555,7 +1554,7 @@ namespace FenbeTec
                 lastDrop = dr;
                 bool ok = false;
                 foreach (var drop in drops)
-                    if (!used.Contains(drop.Key) && SelfTest.RecapName(drop.Key) == m.Groups[1].Value && Mathf.Abs(before[drop.Key] - a) <= 0.051f && Mathf.Abs(after[drop.Key] - b) <= 0.051f && Mathf.Abs(drop.Value - dr) <= 0.051f) { used.Add(drop.Key); ok = true; break; }
+                    if (!used.Contains(drop.Key) && RecapName(drop.Key) == m.Groups[1].Value && Mathf.Abs(before[drop.Key] - a) <= 0.051f && Mathf.Abs(after[drop.Key] - b) <= 0.051f && Mathf.Abs(drop.Value - dr) <= 0.051f) { used.Add(drop.Key); ok = true; break; }
                 if (!ok) { Log("recap check: line " + i + " matches no measured drop: " + lines[i]); return false; }
             }
             string prev = null;
@@ -1572,7 +1571,7 @@ namespace FenbeTec
                 foreach (var x in before)
                 {
                     float y;
-                    if (!used.Contains(x.Key) && SelfTest.RecapName(x.Key) == n && after.TryGetValue(x.Key, out y) && Mathf.Abs(x.Value - a) <= 0.051f && Mathf.Abs(y - b) <= 0.051f && x.Value - y < 0.05f) { used.Add(x.Key); ok = true; break; }
+                    if (!used.Contains(x.Key) && RecapName(x.Key) == n && after.TryGetValue(x.Key, out y) && Mathf.Abs(x.Value - a) <= 0.051f && Mathf.Abs(y - b) <= 0.051f && x.Value - y < 0.05f) { used.Add(x.Key); ok = true; break; }
                 }
                 if (!ok) { Log("recap check: kept line " + i + " matches no skill that lost nothing: " + lines[i]); return false; }
             }
@@ -1606,7 +1605,7 @@ namespace FenbeTec
             int rows = DeathRecap.PendingRows;
             // Up to 16 rows the font must stay 26. Above that, it may shrink but must stay between
             // 14 and 26.
-            bool fontOk = rows > 16 ? fs >= 13.99f && fs <= 26.01f : Mathf.Abs(fs - 26f) < 0.01f;
+            bool fontOk = rows > DeathRecap.MaxLines ? fs >= 13.99f && fs <= 26.01f : Mathf.Abs(fs - 26f) < 0.01f;
             ok = inScreen && fontOk && th > 0f && th <= boxH + 1f;
             return rows + " rows, font " + N(fs, "0.0") + ", text " + N(th, "0") + " of " + N(boxH, "0") + " high, box y " + N(miny, "0") + ".." + N(maxy, "0") + " x " + N(minx, "0") + ".." + N(maxx, "0") + " in a screen of y " + N(s.yMin, "0") + ".." + N(s.yMax, "0") + " x " + N(s.xMin, "0") + ".." + N(s.xMax, "0");
         }
