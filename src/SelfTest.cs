@@ -1548,13 +1548,13 @@ namespace FenbeTec
             {
                 Match m = s_recapLine.Match(lines[i]);
                 if (!m.Success) { Log("recap check: line " + i + " does not parse: " + lines[i]); return false; }
-                float a = float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), b = float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture), dr = float.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture);
+                float levelBefore = float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), levelAfter = float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture), lost = float.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture);
                 // Drops may not grow from line to line, with 0.001 of slack for equal drops.
-                if (dr > lastDrop + 0.001f) { Log("recap check: line " + i + " is not in biggest-first order"); return false; }
-                lastDrop = dr;
+                if (lost > lastDrop + 0.001f) { Log("recap check: line " + i + " is not in biggest-first order"); return false; }
+                lastDrop = lost;
                 bool ok = false;
                 foreach (var drop in drops)
-                    if (!used.Contains(drop.Key) && RecapName(drop.Key) == m.Groups[1].Value && Mathf.Abs(before[drop.Key] - a) <= 0.051f && Mathf.Abs(after[drop.Key] - b) <= 0.051f && Mathf.Abs(drop.Value - dr) <= 0.051f) { used.Add(drop.Key); ok = true; break; }
+                    if (!used.Contains(drop.Key) && RecapName(drop.Key) == m.Groups[1].Value && Mathf.Abs(before[drop.Key] - levelBefore) <= 0.051f && Mathf.Abs(after[drop.Key] - levelAfter) <= 0.051f && Mathf.Abs(drop.Value - lost) <= 0.051f) { used.Add(drop.Key); ok = true; break; }
                 if (!ok) { Log("recap check: line " + i + " matches no measured drop: " + lines[i]); return false; }
             }
             string prev = null;
@@ -1566,12 +1566,12 @@ namespace FenbeTec
                 // Kept lines must be in ordinal name order, as written by RecapName.
                 if (prev != null && string.CompareOrdinal(prev, n) > 0) { Log("recap check: kept line " + i + " is not in name order"); return false; }
                 prev = n;
-                float a = float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), b = float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
+                float levelBefore = float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), levelAfter = float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
                 bool ok = false;
                 foreach (var x in before)
                 {
                     float y;
-                    if (!used.Contains(x.Key) && RecapName(x.Key) == n && after.TryGetValue(x.Key, out y) && Mathf.Abs(x.Value - a) <= 0.051f && Mathf.Abs(y - b) <= 0.051f && x.Value - y < 0.05f) { used.Add(x.Key); ok = true; break; }
+                    if (!used.Contains(x.Key) && RecapName(x.Key) == n && after.TryGetValue(x.Key, out y) && Mathf.Abs(x.Value - levelBefore) <= 0.051f && Mathf.Abs(y - levelAfter) <= 0.051f && x.Value - y < 0.05f) { used.Add(x.Key); ok = true; break; }
                 }
                 if (!ok) { Log("recap check: kept line " + i + " matches no skill that lost nothing: " + lines[i]); return false; }
             }
@@ -1598,16 +1598,16 @@ namespace FenbeTec
             }
             // Half a pixel of slack on each edge of the screen.
             bool inScreen = minx >= s.xMin - 0.5f && maxx <= s.xMax + 0.5f && miny >= s.yMin - 0.5f && maxy <= s.yMax + 0.5f;
-            PropertyInfo pf = txt.GetType().GetProperty("fontSize"), ph = txt.GetType().GetProperty("preferredHeight");
-            float fs = pf != null ? (float)pf.GetValue(txt, null) : -1f, th = ph != null ? (float)ph.GetValue(txt, null) : -1f;
-            RectTransform tr = txt.transform as RectTransform;
-            float boxH = tr != null ? tr.rect.height : -1f;
+            PropertyInfo fontProperty = txt.GetType().GetProperty("fontSize"), heightProperty = txt.GetType().GetProperty("preferredHeight");
+            float fontSize = fontProperty != null ? (float)fontProperty.GetValue(txt, null) : -1f, textHeight = heightProperty != null ? (float)heightProperty.GetValue(txt, null) : -1f;
+            RectTransform textRect = txt.transform as RectTransform;
+            float boxH = textRect != null ? textRect.rect.height : -1f;
             int rows = DeathRecap.PendingRows;
             // Up to 16 rows the font must stay 26. Above that, it may shrink but must stay between
             // 14 and 26.
-            bool fontOk = rows > DeathRecap.MaxLines ? fs >= 13.99f && fs <= 26.01f : Mathf.Abs(fs - 26f) < 0.01f;
-            ok = inScreen && fontOk && th > 0f && th <= boxH + 1f;
-            return rows + " rows, font " + N(fs, "0.0") + ", text " + N(th, "0") + " of " + N(boxH, "0") + " high, box y " + N(miny, "0") + ".." + N(maxy, "0") + " x " + N(minx, "0") + ".." + N(maxx, "0") + " in a screen of y " + N(s.yMin, "0") + ".." + N(s.yMax, "0") + " x " + N(s.xMin, "0") + ".." + N(s.xMax, "0");
+            bool fontOk = rows > DeathRecap.MaxLines ? fontSize >= 13.99f && fontSize <= 26.01f : Mathf.Abs(fontSize - 26f) < 0.01f;
+            ok = inScreen && fontOk && textHeight > 0f && textHeight <= boxH + 1f;
+            return rows + " rows, font " + N(fontSize, "0.0") + ", text " + N(textHeight, "0") + " of " + N(boxH, "0") + " high, box y " + N(miny, "0") + ".." + N(maxy, "0") + " x " + N(minx, "0") + ".." + N(maxx, "0") + " in a screen of y " + N(s.yMin, "0") + ".." + N(s.yMax, "0") + " x " + N(s.xMin, "0") + ".." + N(s.xMax, "0");
         }
 
         private static Dictionary<Skills.SkillType, float> Levels(Player p)
